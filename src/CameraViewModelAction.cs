@@ -1,0 +1,7 @@
+namespace FaceRecognitionService
+{
+    /// <summary>
+    /// Tells the camera form whether it is creating or editing a camera.
+    /// </summary>
+    public enum CameraViewModelAction { Add, Edit }
+}
