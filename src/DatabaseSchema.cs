@@ -47,7 +47,7 @@ namespace FaceRecognitionService
         /// </summary>
         private string GenerateTableVerificationCommand(string driverName, string tableName)
         {
-            if (driverName == "sqlite3odbc.dll")
+            if (driverName == "sqlite3odbc.dll" || driverName == "sqlite3odbc.so")
             {
                 return
                     @"SELECT CASE WHEN EXISTS (SELECT name FROM sqlite_master WHERE type='table' AND name='" + tableName + @"') then 1 else 0 end;";
