@@ -263,9 +263,18 @@ namespace FaceRecognitionService
                 {
                     Directory.CreateDirectory(value);
                 }
-                DirectorySecurity sec = Directory.GetAccessControl(value);
+                DirectorySecurity sec = null;
                 bool allow = false;
                 bool deny = false;
+                try
+                {
+                    sec = Directory.GetAccessControl(value);
+                }
+                catch (PlatformNotSupportedException)
+                {
+                    // Without ACLs (Mono on Unix) the system's own write access check decides.
+                    allow = new Mono.Unix.UnixDirectoryInfo(value).CanAccess(Mono.Unix.Native.AccessModes.W_OK);
+                }
                 if (sec != null)
                 {
                     AuthorizationRuleCollection rules = sec.GetAccessRules(true, true, typeof(SecurityIdentifier));

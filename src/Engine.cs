@@ -10,7 +10,8 @@ using System.Web.Http.Controllers;
 using System.Web.Http.Dispatcher;
 using System.Web.Http.SelfHost;
 
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Lifetime;
 
 using RazorEngine.Configuration;
 using RazorEngine.Templating;
@@ -47,7 +48,7 @@ namespace FaceRecognitionService
         /// not registered on the machine.
         /// </summary>
         private DVRClientKitModule.CDVRClientKit _clientKit =
-         (DVRClientKitModule.CDVRClientKit)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("17D318EB-B5AB-4E5C-B4DF-A865D03D20AF")));
+         new DVRClientKitModule.CDVRClientKit();
         private List<string> _obtainedComponents = new List<string>();
         private LicenseStatus _licenseStatus;
         private object _externalEventSourceLock = new object();
@@ -621,7 +622,7 @@ namespace FaceRecognitionService
             }
             if (_unityContainer != null) 
             {
-                _unityContainer.RemoveAllExtensions();
+                _unityContainer.Dispose();
                 _unityContainer = null;
             }
             StopRecognitionEngine();
