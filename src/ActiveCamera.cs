@@ -438,7 +438,7 @@ namespace FaceRecognitionService
 				{
 					foreach (var sampleRaw in _sampleQueue)
 					{
-						Marshal.ReleaseComObject(sampleRaw);
+						if (Marshal.IsComObject(sampleRaw)) Marshal.ReleaseComObject(sampleRaw);
 					}
 					_sampleQueue.Clear();
 				}
@@ -864,7 +864,7 @@ namespace FaceRecognitionService
 		{
 			Thread.CurrentThread.Name = "DecodingThread";
 
-			var decoder = (CCkVideoDecoder)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("8A6EA768-22AA-4862-8DD7-68931A48DDFA")));
+			var decoder = new CCkVideoDecoder();
 
 			WaitHandle[] waitHandles = { _newSampleEvent, _terminationEvent };
 
@@ -883,7 +883,7 @@ namespace FaceRecognitionService
 
 				if (sample != null)
 				{
-					CCkVideoSample videoSample = (CCkVideoSample)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("890463AA-CDEA-4801-A1CF-685AC80519C0")));
+					CCkVideoSample videoSample = new CCkVideoSample();
 
 					try
 					{
@@ -895,7 +895,7 @@ namespace FaceRecognitionService
 					{
 					}
 
-					Marshal.ReleaseComObject(sample);
+					if (Marshal.IsComObject(sample)) Marshal.ReleaseComObject(sample);
 
 					// Once OnFrame refuses a frame, no later frame is offered here. A frame taken
 					// by the processor belongs to it; otherwise it is released here.
@@ -903,12 +903,12 @@ namespace FaceRecognitionService
 						_frameQuotaExceeded = !_frameProcessor.OnFrame(this, videoSample);
 
 					if (_frameQuotaExceeded)
-						Marshal.ReleaseComObject(videoSample);
+						if (Marshal.IsComObject(videoSample)) Marshal.ReleaseComObject(videoSample);
 				}
 			}
 		}
 
-		private CCkVideoDecoder _jpegEncoder = (CCkVideoDecoder)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("8A6EA768-22AA-4862-8DD7-68931A48DDFA")));
+		private CCkVideoDecoder _jpegEncoder = new CCkVideoDecoder();
 
 		/// <summary>
 		/// Reports a detection to the recorder, logs it to the database and optionally saves a JPEG
@@ -919,7 +919,7 @@ namespace FaceRecognitionService
 		{
 			try
 			{
-				CCkExternalEvent dvrEvent = (CCkExternalEvent)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("F8E56F6D-86B4-4EC3-AEB0-937E03A9819C")));
+				CCkExternalEvent dvrEvent = new CCkExternalEvent();
 				dvrEvent.Time = detectedSubject.NotificationTime;
 				dvrEvent.Target = _mediaDevice.GetIdentifier();
 				// The event text format is "Person:<id>\nCamera:<title>".
@@ -961,7 +961,7 @@ namespace FaceRecognitionService
 
 				_externalEventSource.OnExternalEvent(dvrEvent);
 
-				Marshal.ReleaseComObject(dvrEvent);
+				if (Marshal.IsComObject(dvrEvent)) Marshal.ReleaseComObject(dvrEvent);
 
 				if (_databaseEngine != null)
 				{
@@ -993,7 +993,7 @@ namespace FaceRecognitionService
 
 					if (shouldSaveFrame)
 					{
-						CCkVideoSample videoSample = (CCkVideoSample)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("890463AA-CDEA-4801-A1CF-685AC80519C0")));
+						CCkVideoSample videoSample = new CCkVideoSample();
 
 						try
 						{
@@ -1014,7 +1014,7 @@ namespace FaceRecognitionService
 							_exceptionLog.LogException(ex);
 						}
 
-						Marshal.ReleaseComObject(videoSample);
+						if (Marshal.IsComObject(videoSample)) Marshal.ReleaseComObject(videoSample);
 					}
 				}
 

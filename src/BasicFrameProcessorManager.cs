@@ -245,7 +245,7 @@ namespace FaceRecognitionService
 												{
 													task._camera.AddDiscardedFaceToTracking(_bestFaceSample.Time, _bestFace.Objects[0].BoundingRect);
 													_bestFace.Dispose();
-													System.Runtime.InteropServices.Marshal.ReleaseComObject(_bestFaceSample);
+													if (System.Runtime.InteropServices.Marshal.IsComObject(_bestFaceSample)) System.Runtime.InteropServices.Marshal.ReleaseComObject(_bestFaceSample);
 												}
 
 												_bestFace = face;

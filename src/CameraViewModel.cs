@@ -1,7 +1,6 @@
 namespace FaceRecognitionService
 {
 	using DVRClientKitModule;
-	using Neurotec.Biometrics.Client;
 
 	public class CameraViewModel : ViewModel
 	{
@@ -51,7 +50,7 @@ namespace FaceRecognitionService
 					activeServer = serverManager.FindServer(_serverGuid);
 					if (activeServer != null)
 					{
-						if (!activeServer.HasMediaDevice(_cameraGuid, out mediaDevice))
+						if (!activeServer.HasMediaDevice(_cameraGuid, ref mediaDevice))
 						{
 							_cameraValid = false;
 						}

@@ -21,7 +21,7 @@ namespace FaceRecognitionService
             // Sample reference count protection, probably not needed because of the buffering implementation,
             // but we still need to inrement/decrement atomically            
             if (Interlocked.Decrement(ref _referenceCount) == 0)
-                Marshal.ReleaseComObject(_sample);
+                if (Marshal.IsComObject(_sample)) Marshal.ReleaseComObject(_sample);
         }
 
         public DVRClientKitModule.CCkVideoSample Sample { get { return _sample; } }
