@@ -5,13 +5,9 @@ using System.IO;
 using Neurotec.Biometrics;
 using Neurotec;
 using System.Drawing;
-using Neurotec.Biometrics.Client;
 using Neurotec.Images;
 using Neurotec.Licensing;
-using Ralsavel;
 using System.Web.Http.Validation;
-using Neurotec.Media.Screen;
-using Neurotec.Biometrics.View;
 
 namespace FaceRecognitionService
 {

@@ -1,4 +1,3 @@
-using Neurotec.Biometrics.Client;
 
 namespace FaceRecognitionService
 {

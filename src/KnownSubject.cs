@@ -6,7 +6,6 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Drawing;
 using Neurotec.Biometrics;
-using Neurotec.Biometrics.Client;
 using System.Drawing.Imaging;
 
 namespace FaceRecognitionService
