@@ -9,7 +9,8 @@
 // - Faces below FacesQualityThreshold or FacesConfidenceThreshold or with eyes closer than
 //   FacesMinimalInterOcularDistance are dropped; the rest are listed by falling quality. Status is Ok with a face,
 //   ObjectNotFound without. With FacesCreateThumbnailImage the thumbnail is the box scaled to FacesThumbnailImageWidth.
-// - Template record: the box cut into an 8 x 8 grid of mean grey values, less their mean, scaled to unit length.
+// - Template record: the middle of the box (a fifth of its width and height cut off each side) as an 8 x 8 grid of
+//   mean grey values, less their mean, scaled to unit length.
 //   The score of two records is 100 r^2 for a correlation r > 0, else 0; a subject scores its best pair of records.
 // - Identify: Ok with the best enrolled subjects (at most MatchingMaximalResultCount) scoring at least
 //   MatchingThreshold, else MatchNotFound. Each engine keeps its own gallery (Enroll, Delete).
@@ -255,15 +256,19 @@ namespace Neurotec.Biometrics
 			double sum = 0, squares = 0;
 			var cells = new float[GridSize * GridSize];
 			var cellCounts = new int[cells.Length];
+			var inner = Rectangle.FromLTRB(box.Left + box.Width / 5, box.Top + box.Height / 5, box.Right - box.Width / 5, box.Bottom - box.Height / 5);
 			for (int y = box.Top; y < box.Bottom; y++)
 				for (int x = box.Left; x < box.Right; x++)
 				{
 					byte v = image.Pixels[y * image.Width + x];
 					sum += v;
 					squares += v * v;
-					int cell = (y - box.Top) * GridSize / box.Height * GridSize + (x - box.Left) * GridSize / box.Width;
-					cells[cell] += v;
-					cellCounts[cell]++;
+					if (inner.Contains(x, y))
+					{
+						int cell = (y - inner.Top) * GridSize / inner.Height * GridSize + (x - inner.Left) * GridSize / inner.Width;
+						cells[cell] += v;
+						cellCounts[cell]++;
+					}
 				}
 			int n = box.Width * box.Height;
 			double deviation = Math.Sqrt(Math.Max(0, squares / n - (sum / n) * (sum / n)));
