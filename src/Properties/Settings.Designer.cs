@@ -13,6 +13,19 @@ namespace FaceRecognitionService.Properties
             get { return defaultInstance; }
         }
 
+        /// <summary>
+        /// Mono's settings provider writes a setting that was not read or set in this run as an
+        /// empty value, so every setting is set to its own value before saving.
+        /// </summary>
+        public override void Save()
+        {
+            foreach (global::System.Configuration.SettingsProperty property in Properties)
+            {
+                this[property.Name] = this[property.Name];
+            }
+            base.Save();
+        }
+
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("True")]
         public bool UpgradeNeeded
