@@ -27,6 +27,11 @@ namespace FaceRecognitionService.Tests
 
         public ServerJobsTests()
         {
+            var exceptionLog = new ExceptionLog();
+            _configuration = new Configuration(exceptionLog);
+            if (string.IsNullOrEmpty(_configuration.FrameArchiveLocation))
+                _configuration.FrameArchiveLocation = Path.GetTempPath();
+            _serverManager = new ServerManager(_configuration, _diagnosticsLog, new FrameArchiveManager(_configuration, exceptionLog), new InactiveFrameProcessorManager(), exceptionLog, null, _clientKit);
             foreach (string camera in new[] { "Entrance", "Lobby", "Yard" })
             {
                 string folder = Directory.CreateDirectory(Path.Combine(_root, "localhost", camera)).FullName;
@@ -35,11 +40,6 @@ namespace FaceRecognitionService.Tests
             }
             File.WriteAllText(Path.Combine(_root, "localhost", "Yard", "disabled"), "");
             Environment.SetEnvironmentVariable("DVR_STANDIN_ROOT", _root);
-            var exceptionLog = new ExceptionLog();
-            _configuration = new Configuration(exceptionLog);
-            if (string.IsNullOrEmpty(_configuration.FrameArchiveLocation))
-                _configuration.FrameArchiveLocation = Path.GetTempPath();
-            _serverManager = new ServerManager(_configuration, _diagnosticsLog, new FrameArchiveManager(_configuration, exceptionLog), new InactiveFrameProcessorManager(), exceptionLog, null, _clientKit);
             _clientKit.OnSample += (device, sample) => { lock (_frames) _frames[device.Title] = Frames(device.Title) + 1; };
         }
 
