@@ -515,6 +515,9 @@ namespace FaceRecognitionService
             {
                 // Allows request bodies of up to 100 MiB (104857600 = 100 × 1024 × 1024).
                 MaxReceivedMessageSize = 104857600,
+                // Under Mono each waiting request holds a thread-pool thread; the default of 100
+                // per processor exhausts the pool and the server stops answering.
+                MaxConcurrentRequests = 4,
             };
 
             configuration1.DependencyResolver = new DependencyResolver(_unityContainer);
