@@ -58,7 +58,7 @@ namespace FaceRecognitionService.Tests
 
             var configuration = new Configuration(exceptionLog);
             var clientKit = new CDVRClientKit();
-            var serverManager = new ServerManager(configuration, diagnosticsLog, new FrameArchiveManager(configuration, exceptionLog), new InactiveFrameProcessorManager(), exceptionLog, database, clientKit);
+            var serverManager = new ServerManager(configuration, diagnosticsLog, null, new InactiveFrameProcessorManager(), exceptionLog, database, clientKit);
             var filters = new CCkExternalEventRequestFilters();
             if (filter != null)
                 filters.SetFilterValue(filter, value);
