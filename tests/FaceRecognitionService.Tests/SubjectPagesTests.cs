@@ -121,14 +121,15 @@ namespace FaceRecognitionService.Tests
         [Fact]
         public void SubjectsAreSearchedAndPaged()
         {
-            var subjects = Enumerable.Range(0, 11).Select(i => new KnownSubject { Id = "Page " + i.ToString("00") }).ToList();
+            string prefix = "P" + Guid.NewGuid().ToString("N").Substring(0, 6) + " ";
+            var subjects = Enumerable.Range(0, 11).Select(i => new KnownSubject { Id = prefix + i.ToString("00") }).ToList();
             subjects.ForEach(s => { s.GenerateGuid(); _console.Configuration.AddKnownSubject(s); });
-            string first = WebPages.Get(_console, "/Html/Subjects?search=Page%20");
-            Assert.Contains("Page 09", first);
-            Assert.DoesNotContain("Page 10", first);
-            Assert.Contains("page=1&amp;search=Page%20", first);
-            Assert.Contains("Page 10", WebPages.Get(_console, "/Html/Subjects?page=1&search=Page%20"));
-            Assert.DoesNotContain("Page 01", WebPages.Get(_console, "/Html/Subjects?search=Page%201"));
+            string first = WebPages.Get(_console, "/Html/Subjects?search=" + prefix.Trim());
+            Assert.Contains(prefix + "09", first);
+            Assert.DoesNotContain(prefix + "10", first);
+            Assert.Contains("page=1&amp;search=" + prefix.Trim(), first);
+            Assert.Contains(prefix + "10", WebPages.Get(_console, "/Html/Subjects?page=1&search=" + prefix.Trim()));
+            Assert.DoesNotContain(prefix + "01", WebPages.Get(_console, "/Html/Subjects?search=" + prefix.Trim() + "%201"));
             subjects.ForEach(s => _console.Configuration.RemoveSubject(s.Guid));
             _console.Configuration.Save();
         }
