@@ -134,6 +134,26 @@ namespace FaceRecognitionService.Tests
             _console.Configuration.Save();
         }
 
+        /// <summary>
+        /// An action that throws (a stored face whose thumbnail is gone) gives the 500 page.
+        /// </summary>
+        [Fact]
+        public void ExceptionInAnActionGivesTheErrorPage()
+        {
+            var subject = new KnownSubject { Id = "Lost" };
+            subject.GenerateGuid();
+            subject.FaceEntries.Add(new KnownSubject.FaceEntry("missing.png", true));
+            _console.Configuration.AddKnownSubject(subject);
+            using (HttpClient client = WebConsoleTests.Client())
+            {
+                HttpResponseMessage response = client.GetAsync("http://127.0.0.1:" + _console.Configuration.HttpPort + "/Html/Subject?guid=" + Uri.EscapeDataString(subject.Guid)).Result;
+                Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+                Assert.Contains("<h1>500</h1>", response.Text());
+            }
+            _console.Configuration.RemoveSubject(subject.Guid);
+            _console.Configuration.Save();
+        }
+
         [Fact]
         public void TagIsAddedOnceAndRemoved()
         {
