@@ -43,6 +43,8 @@ namespace FaceRecognitionService.Tests
             Configuration.SetHttpPassword("admin");
             Configuration.Language = "en-US";
             Configuration.LicenseType = LicenseType.None;
+            // Server.StartServer creates the uploads folder before the engine starts.
+            Directory.CreateDirectory(Path.Combine(Common.GetProgramDataPath(), "Uploads"));
             Engine = new Engine(Configuration, DiagnosticsLog, exceptionLog, null, Engine.Mode.Console);
         }
 
