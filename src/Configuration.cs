@@ -295,9 +295,9 @@ namespace FaceRecognitionService
                         }
                     }
                 }
-                // The path is accepted only when some matching Allow rule exists and no matching
-                // Deny rule exists. A single matching Deny rejects it even when an Allow is also
-                // present.
+                // With ACLs, the path is accepted only when some matching Allow rule exists and no
+                // matching Deny rule exists. A single matching Deny rejects it even when an Allow is
+                // also present. Without ACLs, the write access check above decides.
                 if (!allow || deny)
                 {
                     throw new ApplicationException("the frame archive location " + value + " lacks write permissions");

@@ -43,10 +43,6 @@ namespace FaceRecognitionService
         private Mode _mode;
         private IFrameProcessorManager _frameProcessorManager;
         private IFrameArchiveManager _frameArchiveManager;
-        /// <summary>
-        /// Created from a registered COM class ID, so constructing an Engine fails if that class is
-        /// not registered on the machine.
-        /// </summary>
         private DVRClientKitModule.CDVRClientKit _clientKit =
          new DVRClientKitModule.CDVRClientKit();
         private List<string> _obtainedComponents = new List<string>();
@@ -495,7 +491,8 @@ namespace FaceRecognitionService
                 _exceptionLog.LogException(exception);
                 _diagnosticsLog.LogMessage(Components.RecognitionEngine, Levels.Error, StringResources.logDeactivationFailed);
             }
-            StartRecognitionEngine();
+            // The engine is stopped already; the restart also hands the new managers to the container.
+            RestartRecognitionEngine();
         }
 
         public void RestartRecognitionEngine()

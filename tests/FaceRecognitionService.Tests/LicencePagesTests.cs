@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace FaceRecognitionService.Tests
@@ -88,12 +91,25 @@ namespace FaceRecognitionService.Tests
         [Fact]
         public void DeactivationFailureIsReportedInDiagnostics()
         {
+            var server = new Dictionary<string, string> { { "server", "localhost" }, { "user", "admin" }, { "externalEventSourceTitle", "Faces" } };
+            using (HttpClient client = WebConsoleTests.Client())
+                client.PostAsync("http://127.0.0.1:" + _console.Configuration.HttpPort + "/Html/Server", new FormUrlEncodedContent(server)).Wait();
+            WaitForConnectedServer();
             _console.Configuration.LicenseType = LicenseType.Basic;
             var response = WebPages.Post(_console, "/Html/ActivationIntroduction");
             Assert.Equal(HttpStatusCode.SeeOther, response.StatusCode);
             Assert.EndsWith("/Html/Diagnostics", response.Headers.Location.ToString());
             Assert.Contains("Licence deactivation failed", WebPages.Get(_console, "/Html/Diagnostics"));
             Assert.Equal(LicenseType.Basic, _console.Configuration.LicenseType);
+            // The web console is handed the restarted engine's server manager, which connects the server again.
+            WaitForConnectedServer();
+        }
+
+        void WaitForConnectedServer()
+        {
+            for (int i = 0; i < 100 && !WebPages.Get(_console, "/Html/ServerList").Contains("Connected"); i++)
+                Thread.Sleep(100);
+            Assert.Contains("Connected", WebPages.Get(_console, "/Html/ServerList"));
         }
     }
 }
