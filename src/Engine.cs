@@ -539,7 +539,15 @@ namespace FaceRecognitionService
             configuration1.Filters.Add(new ControllerExceptionFilter(_exceptionLog));
 
             _httpSelfHostServer = new HttpSelfHostServer(configuration1);
-            return _httpSelfHostServer.OpenAsync();
+            // Under Mono the open can fault with a NullReferenceException from a race in its channel
+            // listener after the listener has opened; the server then answers as usual.
+            return _httpSelfHostServer.OpenAsync().ContinueWith(open =>
+            {
+                if (!(open.IsFaulted && open.Exception.InnerException is NullReferenceException))
+                {
+                    open.GetAwaiter().GetResult();
+                }
+            });
         }
 
         public void StartRecognitionEngine()

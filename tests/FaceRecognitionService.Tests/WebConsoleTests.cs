@@ -60,6 +60,8 @@ namespace FaceRecognitionService.Tests
         public void Dispose()
         {
             Engine.Stop();
+            // Stop has run; the finalizer's second Stop would save the settings while a later test saves them.
+            GC.SuppressFinalize(Engine);
             Properties.Settings.Default.ConfiguredServers = new List<ConfiguredServer>();
             Properties.Settings.Default.FrameArchiveLocation = _frameArchiveLocation;
             Properties.Settings.Default.ODBCConnectionString = _odbc;
