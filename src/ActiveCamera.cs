@@ -237,8 +237,14 @@ namespace FaceRecognitionService
 								// throws. ProcessIdentifiedSubject keeps only copied data from it.
 								using (NSubject subject = task._subject)
 								{
-									this.ProcessIdentifiedSubject(task._sampleWrapper, subject);
-									task._faceWrapper.ReleaseReference();
+									try
+									{
+										this.ProcessIdentifiedSubject(task._sampleWrapper, subject);
+									}
+									finally
+									{
+										task._faceWrapper.ReleaseReference();
+									}
 								}
 
 								timeout = ProcessPendingSubjects();
@@ -459,6 +465,9 @@ namespace FaceRecognitionService
 			//  Remove expired subjects and subjects with expared positions.
 			DetectedSubject detectedSubject = null;
 
+			// The subject lists are locked before the notified set, in the order that tracking uses.
+			lock (_detectedKnownSubjects)
+			lock (_detectedUnknownSubjects)
 			lock (_notifiedSubjects)
 			{
 				while (_notifiedSubjects.Count > 0)
@@ -496,9 +505,10 @@ namespace FaceRecognitionService
 		}
 
 		/// <summary>
-		/// Sends every pending unknown-person notification whose deadline has passed. Returns the
-		/// milliseconds until the next deadline, or -1 when none remain; this value becomes the
-		/// notification thread's wait timeout.
+		/// Sends every pending unknown-person notification whose deadline has passed. One that cannot
+		/// be sent drops its person, as a known person is not tracked after a failed report, so a
+		/// later face starts a new track. Returns the milliseconds until the next deadline, or -1 when
+		/// none remain; this value becomes the notification thread's wait timeout.
 		/// </summary>
 		public int ProcessPendingSubjects()
 		{
@@ -553,6 +563,10 @@ namespace FaceRecognitionService
 							_pendingNotificationTasks.DeleteMin();
 							notificationTask.SampleWrapper.ReleaseReference();
 						}
+						else
+						{
+							RemoveUnknownPerson(notificationTask.Subject.Id);
+						}
 					}
 					else
 					{
@@ -605,10 +619,10 @@ namespace FaceRecognitionService
                         foreach (C5.KeyValuePair<DateTime, Tuple<SubjectEntry, UInt32>> oneSubject in unknownSubjectEntries)
                         {
                             DateTime candidateTime = oneSubject.Key;
-                            // This is negative for earlier faces; squaring makes the bound
+                            // This is negative for earlier faces; the window and the bound are
                             // symmetric in time.
                             double timeDiff = (candidateTime - time).TotalMilliseconds;
-                            if ((timeDiff < _searchWindow) && (oneSubject.Value.Item2 < _pixelsPerMsSquared * timeDiff * timeDiff))
+                            if ((Math.Abs(timeDiff) < _searchWindow) && (oneSubject.Value.Item2 < _pixelsPerMsSquared * timeDiff * timeDiff))
                             {
                                 RemoveUnknownPerson(oneSubject.Value.Item1.DetectedSubject.Id);
                             }
@@ -627,6 +641,10 @@ namespace FaceRecognitionService
                                     _notifiedSubjects.Add(detectedSubject);
                                 }
                             }
+                        }
+                        else
+                        {
+                            detectedSubject.DestroyThumbnail();
                         }
                     }
 				}
@@ -667,7 +685,10 @@ namespace FaceRecognitionService
                                     // The pending task now owns the sample reference.
                                     releaseReference = false;
 
-                                    _detectedUnknownSubjects.Add(id, new SubjectEntry(detectedSubject, time, templateRect, notificationTask));
+                                    lock (_detectedUnknownSubjects)
+                                    {
+                                        _detectedUnknownSubjects.Add(id, new SubjectEntry(detectedSubject, time, templateRect, notificationTask));
+                                    }
                                 }
                                 else
                                     detectedSubject.DestroyThumbnail();
@@ -759,7 +780,7 @@ namespace FaceRecognitionService
 					DateTime time = oneSubject.Key;
 					double timeDiff = (time - identificationTime).TotalMilliseconds;
 
-					if ((timeDiff < _searchWindow) && (oneSubject.Value.Item2 < _pixelsPerMsSquared * timeDiff * timeDiff))
+					if ((Math.Abs(timeDiff) < _searchWindow) && (oneSubject.Value.Item2 < _pixelsPerMsSquared * timeDiff * timeDiff))
 					{
 						if ((closest == null) || (oneSubject.Value.Item2 < closest.Item2))
 						{

@@ -158,7 +158,8 @@ namespace FaceRecognitionService
 
 			lock (this)
 			{
-				// Only removing the last processor tears down the shared threads.
+				// Only removing the last processor tears down the shared threads; the removed
+				// processor's own detection thread is stopped below.
 				if (_frameProcessors.Remove((AdvancedFrameProcessor)frameProcessor))
 				{
 					if (_frameProcessors.Count == 0)
@@ -181,6 +182,7 @@ namespace FaceRecognitionService
 				identificationThread.Join();
 				garbageCollectionThread.Join();
 			}
+			((AdvancedFrameProcessor)frameProcessor).Stop();
 		}
 
 		private void GarbageCollectionThreadProcedure(object argument)
@@ -201,6 +203,7 @@ namespace FaceRecognitionService
 
 			private ConcurrentQueue<DetectionTask> _frameQueue = new ConcurrentQueue<DetectionTask>();
 			private AutoResetEvent _newFrameEvent = new AutoResetEvent(false);
+			private ManualResetEvent _stopEvent = new ManualResetEvent(false);
 
 			public AdvancedFrameProcessor(AdvancedFrameProcessorManager manager)
 			{
@@ -213,7 +216,7 @@ namespace FaceRecognitionService
 			{
 				Thread.CurrentThread.Name = "Detection Thread";
 
-				WaitHandle[] handles = new WaitHandle[] { _newFrameEvent, _manager._processorTerminationEvent };
+				WaitHandle[] handles = new WaitHandle[] { _newFrameEvent, _manager._processorTerminationEvent, _stopEvent };
 				while (WaitHandle.WaitAny(handles) == 0)
 				{
 					DetectionTask task;
@@ -303,10 +306,12 @@ namespace FaceRecognitionService
 			}
 
 			/// <summary>
-			/// Only joins; the shared processor termination event must be set first.
+			/// Ends this processor's detection thread and waits for it; the shared processor
+			/// termination event ends every processor's.
 			/// </summary>
 			public void Stop()
 			{
+				_stopEvent.Set();
 				_detectionThread.Join();
 			}
 		}

@@ -17,8 +17,8 @@ namespace FaceRecognitionService
 		{
 			byte[] rawByteData = new byte[16];
 
-			RandomNumberGenerator rng = RandomNumberGenerator.Create();
-			rng.GetBytes(rawByteData);
+			using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
+				rng.GetBytes(rawByteData);
 
 			RemoveExpired();
 
@@ -33,16 +33,15 @@ namespace FaceRecognitionService
 		{
 			Tuple<int, DateTime> nonceCountExpiryPair = null;
 			nonces.TryGetValue(nonce, out nonceCountExpiryPair);
-			// nonceCount is hex, and a value not above the stored count is rejected. The stored
-			// count advances by one only, so an nc of 00000005 after a stored 0 is accepted and
-			// stored as 1.
+			// nonceCount is hex, and a value not above the stored count is rejected. The accepted
+			// count is stored, so each count is accepted once; of two requests that read the same
+			// stored count, only the first to store its own is accepted.
 			if (nonceCountExpiryPair != null &&
 				Convert.ToInt32(nonceCount, 16) > nonceCountExpiryPair.Item1 &&
 				nonceCountExpiryPair.Item2 > DateTime.Now)
 			{
 				//Update the saved nc
-				nonces[nonce] = new Tuple<int, DateTime>(nonceCountExpiryPair.Item1 + 1, nonceCountExpiryPair.Item2);
-				return true;
+				return nonces.TryUpdate(nonce, new Tuple<int, DateTime>(Convert.ToInt32(nonceCount, 16), nonceCountExpiryPair.Item2), nonceCountExpiryPair);
 			}
 			if (nonceCountExpiryPair != null && nonceCountExpiryPair.Item2 <= DateTime.Now)
 			{

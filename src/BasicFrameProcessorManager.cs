@@ -141,7 +141,7 @@ namespace FaceRecognitionService
 			lock (this)
 			{
 				// Only removing the last processor tears down the shared threads; the removed
-				// processor's own detection thread is not joined here.
+				// processor's own detection thread is stopped below.
 				if (_frameProcessors.Remove((BasicFrameProcessor)frameProcessor))
 				{
 					if (_frameProcessors.Count == 0)
@@ -164,6 +164,7 @@ namespace FaceRecognitionService
 				identificationThread.Join();
 				garbageCollectionThread.Join();
 			}
+			((BasicFrameProcessor)frameProcessor).Stop();
 		}
 
 		private void GarbageCollectionThreadProcedure(object argument)
@@ -187,6 +188,7 @@ namespace FaceRecognitionService
 			private DVRClientKitModule.CCkVideoSample _bestFaceSample;
 			private ActiveCamera _bestFaceCamera;
 			private ManualResetEvent _terminationEvent;
+			private ManualResetEvent _stopEvent = new ManualResetEvent(false);
 			private IExceptionLog _exceptionLog;
 
 			private ConcurrentQueue<DetectionTask> _frameQueue = new ConcurrentQueue<DetectionTask>();
@@ -204,7 +206,7 @@ namespace FaceRecognitionService
 			{
 				Thread.CurrentThread.Name = "Detection Thread";
 
-				WaitHandle[] handles = new WaitHandle[] { _newFrameEvent, _terminationEvent };
+				WaitHandle[] handles = new WaitHandle[] { _newFrameEvent, _terminationEvent, _stopEvent };
 				while (WaitHandle.WaitAny(handles) == 0)
 				{
 					DetectionTask task;
@@ -262,10 +264,11 @@ namespace FaceRecognitionService
 								}
 
 								// Any face not kept as the best one is disposed here, including
-								// rejected or failed detections.
+								// rejected or failed detections, and its sample is released.
 								if (!bestFace)
 								{
 									face.Dispose();
+									if (System.Runtime.InteropServices.Marshal.IsComObject(task._sample)) System.Runtime.InteropServices.Marshal.ReleaseComObject(task._sample);
 								}
 							}
 						}
@@ -273,6 +276,18 @@ namespace FaceRecognitionService
 						{
 							_exceptionLog.LogException(exception);
 						}
+					}
+				}
+
+				// A stopped processor's best face is never identified, so it is released here.
+				lock (this)
+				{
+					if (_bestFace != null)
+					{
+						_bestFace.Dispose();
+						_bestFace = null;
+						if (System.Runtime.InteropServices.Marshal.IsComObject(_bestFaceSample)) System.Runtime.InteropServices.Marshal.ReleaseComObject(_bestFaceSample);
+						_bestFaceSample = null;
 					}
 				}
 			}
@@ -311,11 +326,16 @@ namespace FaceRecognitionService
 					{
 						camera.ProcessIdentifiedSubject(new VideoSampleWrapper(sample, 1), subject);
 					}
+					else if (System.Runtime.InteropServices.Marshal.IsComObject(sample))
+					{
+						System.Runtime.InteropServices.Marshal.ReleaseComObject(sample);
+					}
 
 					camera.ProcessPendingSubjects();
 				}
 				catch (Exception exception)
 				{
+					face.Dispose();
 					_exceptionLog.LogException(exception);
 				}
 			}
@@ -335,11 +355,12 @@ namespace FaceRecognitionService
 			}
 
 			/// <summary>
-			/// Only joins; the thread ends when the shared termination event is set, so it must be
-			/// set before this is called.
+			/// Ends this processor's detection thread and waits for it; the shared termination event
+			/// ends every processor's.
 			/// </summary>
 			public void Stop()
 			{
+				_stopEvent.Set();
 				_detectionThread.Join();
 			}
 		}

@@ -180,7 +180,7 @@ namespace FaceRecognitionService
                 // Returns a copy, so callers can enumerate it while subjects are added or removed.
                 // The subject objects themselves are shared.
                 List<KnownSubject> res = new List<KnownSubject>();
-                lock (this)
+                lock (_lock)
                 {
                     foreach (KnownSubject knownSubject in _knownSubjects)
                     {
@@ -434,6 +434,8 @@ namespace FaceRecognitionService
 
         public Tag RemoveTag(string tagGuid)
         {
+            // The locks are taken in Save's order, _lock then _tagLock.
+            lock (_lock)
             lock (_tagLock)
             {
                 if (Properties.Settings.Default.Tags != null)

@@ -47,7 +47,8 @@ namespace FaceRecognitionService
 
 		/// <summary>
 		/// Only changes to RecognitionEnabled, MinimumQualityLevel or MatchingThreshold raise
-		/// RecognitionSettingsChanged; the other settings are stored without notice.
+		/// RecognitionSettingsChanged; the other settings are stored without notice. The deviation
+		/// angle is kept within the engine's and the interocular distance at least at the engine's.
 		/// </summary>
 		public void UpdateCameraConfiguration(bool recognitionEnabled, bool detectUnknownPersons, uint faceAbscenceTimeout, uint faceDeviationAngle, uint minimumQualityLevel, uint matchingThreshold, uint minimumInterocularDistance, uint unknownPersonIdentificationDelay, bool saveRecognizedUnknownPersons, uint engineFaceDeviationAngle, uint engineMinimumInterocularDistance)
 		{
@@ -64,8 +65,8 @@ namespace FaceRecognitionService
 				_saveRecognizedUnknownPersons = saveRecognizedUnknownPersons;
 				_faceAbscenceTimeout = faceAbscenceTimeout;
 				_unknownPersonIdentificationDelay = unknownPersonIdentificationDelay;
-				_minimumInterocularDistance = minimumInterocularDistance;
-				_faceDeviationAngle = faceDeviationAngle;
+				_minimumInterocularDistance = Math.Max(minimumInterocularDistance, engineMinimumInterocularDistance);
+				_faceDeviationAngle = Math.Min(faceDeviationAngle, engineFaceDeviationAngle);
 
 				if (_minimumQualityLevel != minimumQualityLevel)
 				{

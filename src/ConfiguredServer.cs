@@ -21,7 +21,14 @@ namespace FaceRecognitionService
         public ConfiguredServer()
         {
             // The encryption helper must exist before any Password setter runs, so every
-            // constructor chains to this one.
+            // constructor chains to this one, and deserialization, which runs no constructor,
+            // creates it in OnDeserializing.
+            _rijandelEncryption = new RijandelEncryption(256);
+        }
+
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
             _rijandelEncryption = new RijandelEncryption(256);
         }
 
@@ -165,9 +172,9 @@ namespace FaceRecognitionService
             // dictionary itself.
             lock(_tagRowFormats)                            
             {
-                // Add fails on a tag Guid that is already registered, so a tag has to be removed
-                // before it is registered again.
-                _tagRowFormats.Add(tag.Guid, rowFormatId);
+                // A tag registered again replaces its row format; the removal of the older one
+                // then leaves the newer in place.
+                _tagRowFormats[tag.Guid] = rowFormatId;
             }
         }        
 

@@ -126,7 +126,7 @@ namespace FaceRecognitionService
                 {
                     new TableSchema.ColumnSchema(@"SubjectId", "CHAR",         38),
                     new TableSchema.ColumnSchema(@"CameraId",  "CHAR",         38),
-                    new TableSchema.ColumnSchema(@"CameraTitle","VARCHAR"        ),
+                    new TableSchema.ColumnSchema(@"CameraTitle","VARCHAR",     260),
                     new TableSchema.ColumnSchema(@"ExternalEventSourceId","CHAR", 38),
                     new TableSchema.ColumnSchema(@"RecognitionTime",    "DATETIME"   ),
                     new TableSchema.ColumnSchema(@"Template",     "BLOB"       ),

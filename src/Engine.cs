@@ -117,12 +117,19 @@ namespace FaceRecognitionService
         }
 
         /// <summary>
-        /// Runs Stop from the finalizer, which also covers an Engine that was never stopped
-        /// explicitly.
+        /// Runs Stop from the finalizer for an Engine that was never stopped explicitly, such as
+        /// one whose constructor failed; an error is logged, as it would end the process here.
         /// </summary>
         ~Engine()
         {
-            Stop();
+            try
+            {
+                Stop();
+            }
+            catch (Exception exception)
+            {
+                _exceptionLog.LogException(exception);
+            }
         }
 
         public void CompileEngineTemplates(IRazorEngineService razorEngineService)
@@ -456,12 +463,12 @@ namespace FaceRecognitionService
             if (_httpSelfHostServer != null)
             {
                 // Pauses before closing, then reopens with the current configuration once the
-                // close has finished. The returned task wraps the inner open task.
+                // close has finished. The returned task ends when the new server has opened.
                 Thread.Sleep(1000);
                 return _httpSelfHostServer.CloseAsync().ContinueWith((continuation) => 
                 {
                     return StartHttpApi();
-                });
+                }).Unwrap();
             }
             return StartHttpApi();
         }
@@ -618,11 +625,12 @@ namespace FaceRecognitionService
         }
 
         /// <summary>
-        /// Closes the web server before tearing down the engine. Stop can run twice, from an
-        /// explicit call and from the finalizer.
+        /// Closes the web server before tearing down the engine. An explicit Stop keeps the
+        /// finalizer from running it again.
         /// </summary>
         public void Stop()
         {
+            GC.SuppressFinalize(this);
             if (_httpSelfHostServer != null)
             {
                 _httpSelfHostServer.CloseAsync().Wait();

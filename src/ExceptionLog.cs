@@ -27,21 +27,31 @@ namespace FaceRecognitionService
 			if (!_logDebugMessages)
 				return;
 
-			var now = DateTime.Now;
-			_writer.WriteLine("[" + now + "]: debug - " + message);
-			_writer.Flush();
+			lock (this)
+			{
+				if (_writer == null)
+					return;
+				var now = DateTime.Now;
+				_writer.WriteLine("[" + now + "]: debug - " + message);
+				_writer.Flush();
+			}
 		}
 
 		public void LogException(Exception exception)
 		{
 			lock (this)
 			{
+				// Without an open file (the constructor could not open it) nothing is logged.
+				if (_writer == null)
+					return;
 				FileInfo fileInfo = new FileInfo(_exceptionLogFilePath);
 				// Once the file passes 10 MB (10,485,760 bytes) it is closed, deleted and reopened
 				// empty, so older entries are lost.
 				if (fileInfo.Length > 1024 * 1024 * 10)//10 mb
 				{
 					_writer.Close();
+					// A failed delete or reopen leaves no closed writer behind for later calls.
+					_writer = null;
 					File.Delete(_exceptionLogFilePath);
 					_writer = File.AppendText(_exceptionLogFilePath);
 				}

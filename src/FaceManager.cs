@@ -43,9 +43,10 @@ namespace FaceRecognitionService
             {
                 if (!faceEntry.Persisted)
                 {
-                    using (NImage image = NImage.FromBitmap(new Bitmap(faceEntry.Image)))
+                    using (Bitmap bitmap = new Bitmap(faceEntry.Image))
+                    using (NImage image = NImage.FromBitmap(bitmap))
+                    using (NBiometricEngine biometricEngine = NBiometricEnginePresets.CreateDefaultEngine())
                     {
-                        NBiometricEngine biometricEngine = NBiometricEnginePresets.CreateDefaultEngine();
                         // Presets are tried strictest first (Normal at 50, then Average at 20);
                         // the first one that yields exactly one face and a template wins, so a
                         // clear photo is never judged by the looser level.
@@ -149,9 +150,10 @@ namespace FaceRecognitionService
                         // detection.
                         faceEntry.Valid = false;
                         bool found = false;
-                        using (NImage image = NImage.FromBitmap(new Bitmap(faceEntry.Image)))
+                        using (Bitmap bitmap = new Bitmap(faceEntry.Image))
+                        using (NImage image = NImage.FromBitmap(bitmap))
+                        using (NBiometricEngine biometricEngine = NBiometricEnginePresets.CreateDefaultEngine())
                         {
-                            NBiometricEngine biometricEngine = NBiometricEnginePresets.CreateDefaultEngine();
                             foreach (NBiometricEnginePreset preset in NBiometricEnginePresets.Presets)
                             {
                                 NBiometricEnginePresets.ApplyPreset(biometricEngine, preset);

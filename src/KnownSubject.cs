@@ -87,7 +87,11 @@ namespace FaceRecognitionService
 
                     using(FileStream fs = new FileStream(Path.Combine(new string[] { Common.GetProgramDataPath(), "Uploads", _temporaryFileName  }), FileMode.Open, FileAccess.Read))
                     {
-                        _image = System.Drawing.Image.FromStream(fs);
+                        // The image reads its stream for as long as it lives, so it gets a copy
+                        // that stays open.
+                        MemoryStream data = new MemoryStream();
+                        fs.CopyTo(data);
+                        _image = System.Drawing.Image.FromStream(data);
                     }
                     
                     _persisted = false;

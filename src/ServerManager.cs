@@ -139,7 +139,12 @@ namespace FaceRecognitionService
                 if (externalEventSourceConfigurationChanged)
                 {
                     // The old event source is unregistered before either path, so the new settings
-                    // replace it.
+                    // replace it. Its cameras lose their routing and frame processors first, so they
+                    // can be added again.
+                    foreach (ConfiguredCamera camera in server.ConfiguredCameras)
+                    {
+                        RemoveCamera(server.Guid, camera.Guid);
+                    }
                     activeServer.UnregisterExternalEventSource();
                 }
 
@@ -197,9 +202,8 @@ namespace FaceRecognitionService
         {
             try
             {   
-                // A frame processor is created before TryAdd. If the device is already present, it
-                // is not removed here.
-                if(_activeCameras.TryAdd(mediaDevice, server.AddCamera(mediaDevice, configuredCamera, configuredServer, _engineConfiguration, _databaseEngine, _frameArchiveManager,
+                // A device that is already routed gets no second camera or frame processor.
+                if(!_activeCameras.ContainsKey(mediaDevice) && _activeCameras.TryAdd(mediaDevice, server.AddCamera(mediaDevice, configuredCamera, configuredServer, _engineConfiguration, _databaseEngine, _frameArchiveManager,
                     _frameProcessorManager.AddFrameProcessor(), _exceptionLog, _subjectTags)))
                 {
                     _diagnosticsLog.LogMessage(Components.Camera, Levels.Information, String.Format(StringResources.logCameraConnected, mediaDevice.Title));
@@ -211,7 +215,7 @@ namespace FaceRecognitionService
             }
             catch (Exception ex)
             {
-                _diagnosticsLog.LogMessage(Components.Camera, Levels.Information, String.Format(StringResources.logCameraError, mediaDevice.Title, ex.Message));
+                _diagnosticsLog.LogMessage(Components.Camera, Levels.Error, String.Format(StringResources.logCameraError, mediaDevice.Title, ex.Message));
                 _exceptionLog.LogDebugMessage(string.Format("failed to connect camera {0}: {1}", mediaDevice.Title, ex.Message));
                 _exceptionLog.LogException(ex);
                 return false;
@@ -249,9 +253,10 @@ namespace FaceRecognitionService
         /// </summary>
         public AvailableCameras GetAvailableCameras(string serverGuid)
         {
-            if (_activeServers.ContainsKey(serverGuid))
+            ActiveServer activeServer;
+            if (_activeServers.TryGetValue(serverGuid, out activeServer))
             {
-                return _activeServers[serverGuid].GetAvailableCameras();
+                return activeServer.GetAvailableCameras();
             }
             return null;
         }
@@ -383,11 +388,16 @@ namespace FaceRecognitionService
                     ConfiguredServer config = _engineConfiguration.FindServerByToken(customTitle);
                     ActiveServer activeServer;
                     // If no configuration matches the token, config is null, so an exception is
-                    // thrown and logged below. The server's cameras stay in _activeCameras, but
-                    // OnSample drops their samples.
+                    // thrown and logged below. The stopped cameras lose their routing and frame
+                    // processors, so a reconnection adds them again.
                     if(_activeServers.TryRemove(config.Guid, out activeServer))
                     {
-                        activeServer.StopCameras();
+                        ActiveCamera temp;
+                        foreach (ActiveCamera camera in activeServer.StopCameras())
+                        {
+                            _activeCameras.TryRemove(camera.MediaDevice, out temp);
+                            _frameProcessorManager.RemoveFrameProcessor(camera.FrameProcessor);
+                        }
                         activeServer.DetachEventListeners();
                     }
                     _diagnosticsLog.LogMessage(Components.Service, Levels.Information, String.Format(StringResources.logServerDisconnected, pServer.CustomTitle, nConnectionResult));

@@ -156,9 +156,11 @@ namespace FaceRecognitionService.Html
         {
             NameValueCollection form = ReadForm();
             Func<string, uint> number = name => { uint value; return uint.TryParse(form[name], out value) ? value : 0; };
+            // The engine discards faces turned more than 15 degrees (ActiveCamera.LoadDetectionSettings);
+            // the eye distance has no engine minimum beyond the form's own check.
             var camera = new ConfiguredCamera(form["camera"], form["title"], form["recognitionEnabled"] != null, form["detectUnknownPersons"] != null, number("faceAbscenceTimeout"),
                 number("faceDeviationAngle"), number("minimumQualityLevel"), number("matchingThreshold"), number("minimumInterocularDistance"),
-                number("unknownPersonIdentificationDelay"), form["saveRecognizedUnknownPersons"] != null, 0, 0);
+                number("unknownPersonIdentificationDelay"), form["saveRecognizedUnknownPersons"] != null, 15, 0);
             CameraViewModelAction action = form["action"] == CameraViewModelAction.Edit.ToString() ? CameraViewModelAction.Edit : CameraViewModelAction.Add;
             var model = new CameraViewModel(camera, action, form["server"], form["serverTitle"], camera.Guid, camera.Title, GetLicenseInfo());
             DVRClientKitModule.ICkMediaDevice mediaDevice;
@@ -188,7 +190,7 @@ namespace FaceRecognitionService.Html
                 }
                 configuredCamera.UpdateCameraConfiguration(camera.RecognitionEnabled, camera.DetectUnknownPersons, camera.FaceAbscenceTimeout, camera.FaceDeviationAngle,
                     camera.MinimumQualityLevel, camera.MatchingThreshold, camera.MinimumInterocularDistance, camera.UnknownPersonIdentificationDelay,
-                    camera.SaveRecognizedUnknownPersons, 0, 0);
+                    camera.SaveRecognizedUnknownPersons, 15, 0);
                 _serverManager.UpdateCamera(activeServer, configuredCamera);
             }
             _configuration.Save();

@@ -180,7 +180,7 @@ namespace Neurotec.Biometrics
 		}
 	}
 
-	public class NBiometricEngine
+	public class NBiometricEngine : IDisposable
 	{
 		private const int GridSize = 8, MinimalFaceSize = 24, MinimalBrightness = 32;
 		private readonly Dictionary<string, List<NLRecord>> _gallery = new Dictionary<string, List<NLRecord>>();
@@ -201,6 +201,8 @@ namespace Neurotec.Biometrics
 		public int MaximalThreadCount { get; set; }
 
 		public void Initialize() { }
+
+		public void Dispose() { }
 
 		public void SetProperty<T>(string name, T value) { _properties[name] = value; }
 
