@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using DVRClientKitModule;
 using Xunit;
@@ -60,10 +61,10 @@ namespace FaceRecognitionService.Tests
         }
 
         /// <summary>
-        /// Joins the parts as Engine does; with a camera, it is connected with an absence timeout of
-        /// one second and the given delay for unknown persons.
+        /// Joins the parts as Engine does; with a camera, it is connected with the given absence
+        /// timeout (seconds) and delay for unknown persons.
         /// </summary>
-        void Start(IFrameProcessorManager manager, uint unknownPersonDelay = 1500, bool camera = true)
+        void Start(IFrameProcessorManager manager, uint unknownPersonDelay = 1500, bool camera = true, uint absenceTimeout = 1)
         {
             _manager = manager;
             var diagnosticsLog = new DiagnosticsLog();
@@ -77,7 +78,7 @@ namespace FaceRecognitionService.Tests
             _serverManager.AddServer(_server);
             WaitFor(() => _serverManager.IsServerConnected(_server.Guid));
             string guid = _serverManager.GetAvailableCameras(_server.Guid).Single().Guid;
-            _camera = new ConfiguredCamera(guid, "Door", true, true, 1, 15, 10, 36, 70, unknownPersonDelay, true, 15, 70);
+            _camera = new ConfiguredCamera(guid, "Door", true, true, absenceTimeout, 15, 10, 36, 70, unknownPersonDelay, true, 15, 70);
             Assert.True(_server.AddCamera(_camera));
             Assert.True(_serverManager.AddServerCamera(_serverManager.FindServer(_server.Guid), _server, _camera));
         }
@@ -214,6 +215,71 @@ namespace FaceRecognitionService.Tests
             Assert.Equal("Bob", Assert.Single(Detected()).Id);
         }
 
+        /// <summary>
+        /// Faces more than the one-second search window apart are different people, whether the
+        /// known one comes first or the unknown one.
+        /// </summary>
+        [Fact]
+        public void UnknownFaceElsewhereASecondAfterAKnownOneIsReported()
+        {
+            Start(new BasicFrameProcessorManager(_exceptionLog), 1000, absenceTimeout: 10);
+            Enrol("Ann", Ann);
+            Show(g => DrawFace(g, new Rectangle(60, 80, 160, 200), Ann));
+            WaitFor(() => Events("Person:Ann").Length == 1);
+
+            Show();
+            Thread.Sleep(1500);
+            Show(g => DrawFace(g, new Rectangle(400, 80, 160, 200), Bob));
+            WaitFor(() => Events("Unknown person").Length == 1);
+        }
+
+        [Fact]
+        public void KnownFaceElsewhereASecondAfterAnUnknownOneLeavesItsReport()
+        {
+            Start(new BasicFrameProcessorManager(_exceptionLog), 4000);
+            Enrol("Ann", Ann);
+            Show(g => DrawFace(g, new Rectangle(400, 80, 160, 200), Bob));
+            WaitFor(() => Detected().Length == 1);
+
+            Show();
+            Thread.Sleep(1500);
+            Show(g => DrawFace(g, new Rectangle(60, 80, 160, 200), Ann));
+            WaitFor(() => Events("Person:Ann").Length == 1);
+            WaitFor(() => Events("Unknown person").Length == 1);
+        }
+
+        /// <summary>
+        /// While the recorder refuses events (its log cannot be written), an unknown person whose
+        /// report fails is dropped and tracked anew; once it accepts them, the person is reported.
+        /// </summary>
+        [Fact]
+        public void UnknownPersonWhoseReportFailsIsTrackedAgainAndReportedLater()
+        {
+            Start(new BasicFrameProcessorManager(_exceptionLog), 1000);
+            string log = Directory.CreateDirectory(Path.Combine(_root, "localhost", "events.log")).FullName;
+            Show(g => DrawFace(g, new Rectangle(240, 80, 160, 200), Bob));
+            WaitFor(() => Detected().Length == 1);
+            string first = Detected()[0].Id;
+
+            bool trackedAgain = SpinWait.SpinUntil(() => Detected().Any(s => s.Id != first), 10000);
+            Directory.Delete(log);
+            Assert.True(trackedAgain);
+            WaitFor(() => Events("Unknown person").Length == 1);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void RemovedCameraEndsItsDetectionThread(bool advanced)
+        {
+            Start(advanced ? (IFrameProcessorManager)new AdvancedFrameProcessorManager(_exceptionLog) : new BasicFrameProcessorManager(_exceptionLog));
+            IFrameProcessor processor = _serverManager.FindServer(_server.Guid).FindCamera(_camera.Guid).FrameProcessor;
+            var thread = (Thread)processor.GetType().GetField("_detectionThread", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(processor);
+
+            _serverManager.RemoveCamera(_server.Guid, _camera.Guid);
+            Assert.True(thread.Join(5000));
+        }
+
         [Fact]
         public void AdvancedManagerReportsEveryFaceOfAFrame()
         {
@@ -265,6 +331,31 @@ namespace FaceRecognitionService.Tests
 
             Assert.Equal(new[] { "normal True", "acceptable True", "unrecognized False", "unrecognized False" },
                 subject.FaceEntries.Select(f => f.Description + " " + f.Valid));
+        }
+
+        /// <summary>
+        /// A camera that connects reads the people while the web console adds and removes them.
+        /// </summary>
+        [Fact]
+        public void PeopleAreListedWhileTheyChange()
+        {
+            var subject = new KnownSubject { Id = "Listed" };
+            subject.GenerateGuid();
+            var writer = new Thread(() =>
+            {
+                for (int i = 0; i < 100; i++)
+                {
+                    _configuration.AddKnownSubject(subject);
+                    _configuration.RemoveSubject(subject.Guid);
+                }
+            });
+            writer.Start();
+            InvalidOperationException error = null;
+            while (writer.IsAlive && error == null)
+                error = Record.Exception(() => _configuration.KnownSubjects) as InvalidOperationException;
+            writer.Join();
+            _configuration.Save();
+            Assert.Null(error);
         }
 
         [Fact]

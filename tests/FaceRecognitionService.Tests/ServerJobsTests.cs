@@ -231,14 +231,48 @@ namespace FaceRecognitionService.Tests
             Assert.False(Source(server).TargetEvents.ContainsKey(tag.Guid));
         }
 
+        [Fact]
+        public void TagRegisteredAgainKeepsItsNewerRowFormat()
+        {
+            ConfiguredServer server = AddConnectedServer();
+            Tag tag = new Tag { Name = "VIP " + Guid.NewGuid().ToString("N"), Color = 0xFF };
+            Assert.True(_configuration.AddTag(tag));
+            _tags.Add(tag);
+
+            _serverManager.AddTag(tag);
+            _serverManager.AddTag(tag);
+            uint rowFormatId;
+            Assert.True(server.FindRowFormatIdByTagGuid(tag.Guid, out rowFormatId));
+            Assert.Equal(Source(server).RowFormats.Keys.Max(), rowFormatId);
+        }
+
+        /// <summary>
+        /// A new event source title registers a new source, and the cameras run on with it.
+        /// </summary>
+        [Fact]
+        public void NewEventSourceKeepsTheCamerasRunning()
+        {
+            ConfiguredServer server = AddConnectedServer();
+            ConfiguredCamera camera = AddCamera(server, "Entrance");
+            string sourceGuid = server.ExternalEventSourceGuid;
+
+            server.UpdateServerConfiguration(server.Server, server.Port, server.User, server.PlainPassword, "", "Faces 2");
+            Assert.NotEqual(sourceGuid, server.ExternalEventSourceGuid);
+            Assert.Equal(new[] { camera.Guid }, Source(server).Targets);
+            ActiveCamera activeCamera = _serverManager.FindServer(server.Guid).FindCamera(camera.Guid);
+            WaitFor(() => activeCamera._frameQuotaExceeded);
+        }
+
         /// <summary>
         /// A recorder that goes away and comes back is connected again to the source registered the
-        /// first time: predefined events and tag row formats are not registered twice.
+        /// first time: predefined events and tag row formats are not registered twice, and its
+        /// cameras get frames again.
         /// </summary>
         [Fact]
         public void ReconnectedServerKeepsItsEventSource()
         {
             ConfiguredServer server = AddConnectedServer();
+            ConfiguredCamera camera = AddCamera(server, "Entrance");
             Tag tag = new Tag { Name = "VIP " + Guid.NewGuid().ToString("N"), Color = 0xFF };
             Assert.True(_configuration.AddTag(tag));
             _tags.Add(tag);
@@ -253,6 +287,7 @@ namespace FaceRecognitionService.Tests
             Assert.Equal(sourceGuid, server.ExternalEventSourceGuid);
             Assert.Single(Source(server).RowFormats);
             Assert.Equal(3, Source(server).TargetEvents.Count);
+            WaitFor(() => _serverManager.FindServer(server.Guid).FindCamera(camera.Guid)._frameQuotaExceeded);
         }
 
         [Fact]

@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -60,8 +61,6 @@ namespace FaceRecognitionService.Tests
         public void Dispose()
         {
             Engine.Stop();
-            // Stop has run; the finalizer's second Stop would save the settings while a later test saves them.
-            GC.SuppressFinalize(Engine);
             Properties.Settings.Default.ConfiguredServers = new List<ConfiguredServer>();
             Properties.Settings.Default.FrameArchiveLocation = _frameArchiveLocation;
             Properties.Settings.Default.ODBCConnectionString = _odbc;
@@ -189,6 +188,15 @@ namespace FaceRecognitionService.Tests
         }
 
         [Fact]
+        public void EachNonceCountIsAcceptedOnce()
+        {
+            string nonce = AuthenticationNonce.Generate();
+            Assert.True(AuthenticationNonce.IsValid(nonce, "00000002"));
+            Assert.False(AuthenticationNonce.IsValid(nonce, "00000002"));
+            Assert.True(AuthenticationNonce.IsValid(nonce, "00000003"));
+        }
+
+        [Fact]
         public void IndexShowsProductAndLicence()
         {
             string page = Page("/");
@@ -231,13 +239,15 @@ namespace FaceRecognitionService.Tests
             string cameraGuid = cameraList.Split(new[] { "camera=" }, StringSplitOptions.None)[1].Split('&')[0];
             Assert.Contains("title=Entrance", cameraList);
             Func<string, string, HttpResponseMessage> postCamera = (action, distance) => Post("/Html/Camera", "action", action, "server", server.Guid,
-                "camera", System.Uri.UnescapeDataString(cameraGuid), "title", "Entrance", "recognitionEnabled", "on", "minimumInterocularDistance", distance);
+                "camera", System.Uri.UnescapeDataString(cameraGuid), "title", "Entrance", "recognitionEnabled", "on", "minimumInterocularDistance", distance, "faceDeviationAngle", "40");
 
             Assert.Contains("at least 60", postCamera("Add", "59").Content.ReadAsStringAsync().Result);
             Assert.Equal(HttpStatusCode.SeeOther, postCamera("Add", "60").StatusCode);
             Assert.Contains("value=\"60\"", Page("/Html/Camera?camera=" + cameraGuid));
             Assert.Equal(HttpStatusCode.SeeOther, postCamera("Edit", "75").StatusCode);
             Assert.Equal(75u, server.ConfiguredCameras.Single().MinimumInterocularDistance);
+            // The engine discards faces turned more than 15 degrees.
+            Assert.Equal(15u, server.ConfiguredCameras.Single().FaceDeviationAngle);
 
             Post("/Html/RemoveCamera", "server", server.Guid, "camera", System.Uri.UnescapeDataString(cameraGuid));
             Assert.Empty(server.ConfiguredCameras);
@@ -273,6 +283,47 @@ namespace FaceRecognitionService.Tests
             Assert.Equal(port, _console.Configuration.HttpPort.ToString());
             WaitFor(() => { try { return Get("/").StatusCode == HttpStatusCode.OK; } catch (AggregateException) { return false; } });
             Assert.Equal(_console.Root, _console.Configuration.FrameArchiveLocation);
+        }
+
+        [Fact]
+        public void RestartEndsWithTheOpenOfTheNewServer()
+        {
+            ushort port = _console.Configuration.HttpPort.Value;
+            var listener = new TcpListener(IPAddress.Any, 0);
+            listener.Start();
+            _console.Configuration.HttpPort = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
+            Assert.Throws<AggregateException>(() => _console.Engine.RestartWebEngine().Wait());
+            listener.Stop();
+
+            _console.Configuration.HttpPort = port;
+            _console.Engine.RestartWebEngine().Wait();
+            Assert.Equal(HttpStatusCode.OK, Get("/").StatusCode);
+        }
+    }
+
+    /// <summary>
+    /// Without a shared console: the settings that the console sets are process-wide.
+    /// </summary>
+    public class EngineStopTests
+    {
+        /// <summary>
+        /// A stopped engine that is collected is not stopped again by its finalizer.
+        /// </summary>
+        [Fact]
+        public void StoppedEngineIsStoppedOnce()
+        {
+            DiagnosticsLog log = StartAndStop();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.Single(log.Messages, m => m.Text == StringResources.logSrvStopped);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static DiagnosticsLog StartAndStop()
+        {
+            var console = new WebConsole();
+            console.Dispose();
+            return console.DiagnosticsLog;
         }
     }
 }
