@@ -93,6 +93,14 @@ namespace FaceRecognitionService.Tests
             return camera;
         }
 
+        Tag AddTag(uint color)
+        {
+            Tag tag = new Tag { Name = "VIP " + Guid.NewGuid().ToString("N"), Color = color };
+            Assert.True(_configuration.AddTag(tag));
+            _tags.Add(tag);
+            return tag;
+        }
+
         /// <summary>The event source as the recorder keeps it, null when not registered.</summary>
         static ExternalEventSource Source(ConfiguredServer server)
         {
@@ -215,9 +223,7 @@ namespace FaceRecognitionService.Tests
         public void TagAddsAndRemovesItsRowFormat()
         {
             ConfiguredServer server = AddConnectedServer();
-            Tag tag = new Tag { Name = "VIP " + Guid.NewGuid().ToString("N"), Color = 0xFF0000 };
-            Assert.True(_configuration.AddTag(tag));
-            _tags.Add(tag);
+            Tag tag = AddTag(0xFF0000);
 
             _serverManager.AddTag(tag);
             uint rowFormatId;
@@ -235,9 +241,7 @@ namespace FaceRecognitionService.Tests
         public void TagRegisteredAgainKeepsItsNewerRowFormat()
         {
             ConfiguredServer server = AddConnectedServer();
-            Tag tag = new Tag { Name = "VIP " + Guid.NewGuid().ToString("N"), Color = 0xFF };
-            Assert.True(_configuration.AddTag(tag));
-            _tags.Add(tag);
+            Tag tag = AddTag(0xFF);
 
             _serverManager.AddTag(tag);
             _serverManager.AddTag(tag);
@@ -273,9 +277,7 @@ namespace FaceRecognitionService.Tests
         {
             ConfiguredServer server = AddConnectedServer();
             ConfiguredCamera camera = AddCamera(server, "Entrance");
-            Tag tag = new Tag { Name = "VIP " + Guid.NewGuid().ToString("N"), Color = 0xFF };
-            Assert.True(_configuration.AddTag(tag));
-            _tags.Add(tag);
+            Tag tag = AddTag(0xFF);
             _serverManager.AddTag(tag);
             string sourceGuid = server.ExternalEventSourceGuid;
 
