@@ -51,8 +51,8 @@ namespace FaceRecognitionService
 
 
 		/// <summary>
-		/// Ordered by NotificationDeadline only. The set rejects a second task with an equal
-		/// deadline, so Add returns false in that case and the callers handle that result.
+		/// Ordered by NotificationDeadline, with ties broken by the subject's Id so that tasks
+		/// with the same deadline can coexist.
 		/// </summary>
 		private TreeSet<PendingNotificationTask> _pendingNotificationTasks = new TreeSet<PendingNotificationTask>(new PendingNotificationTaskComparer());
 
@@ -60,7 +60,11 @@ namespace FaceRecognitionService
 		{
 			int IComparer<PendingNotificationTask>.Compare(PendingNotificationTask first, PendingNotificationTask second)
 			{
-				return first.NotificationDeadline.CompareTo(second.NotificationDeadline);
+				int dateCompare = first.NotificationDeadline.CompareTo(second.NotificationDeadline);
+				if (dateCompare == 0)
+					return first.Subject.Id.CompareTo(second.Subject.Id);
+				else
+					return dateCompare;
 			}
 		}
 
@@ -157,7 +161,7 @@ namespace FaceRecognitionService
 		private AutoResetEvent _newNotificationTaskEvent = new AutoResetEvent(false);
 		private ConcurrentQueue<NotificationTask> _notificationTaskQueue = new ConcurrentQueue<NotificationTask>();
 
-		[DllImport("kernel32.dll")]
+		[DllImport("kernel32.dll", SetLastError = true)]
 		static extern bool WriteFile(IntPtr hFile, IntPtr lpBuffer,
 		   uint NumberOfBytesToWrite, out int lpNumberOfBytesWritten,
 		   IntPtr lpOverlapped);
@@ -1025,7 +1029,8 @@ namespace FaceRecognitionService
 								int size;
 								// The encoded JPEG sits in native memory, so it is written through
 								// the raw handle without copying it to a managed buffer.
-								WriteFile(file.SafeFileHandle.DangerousGetHandle(), videoSample.Data, videoSample.Size, out size, IntPtr.Zero);
+								if (!WriteFile(file.SafeFileHandle.DangerousGetHandle(), videoSample.Data, videoSample.Size, out size, IntPtr.Zero))
+									Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
 
 								file.Close();
 							}
