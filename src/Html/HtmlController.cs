@@ -18,6 +18,10 @@ namespace FaceRecognitionService.Html
     public partial class HtmlController : ApiController
     {
         private const uint MessagesPerPage = 50;
+        // The engine discards faces turned more than 15 degrees (ActiveCamera.LoadDetectionSettings);
+        // the eye distance has no engine minimum beyond the camera form's own check.
+        private const uint EngineFaceDeviationAngle = 15;
+        private const uint EngineMinimumInterocularDistance = 0;
 
         private Configuration _configuration;
         private IFaceManager _faceManager;
@@ -156,11 +160,9 @@ namespace FaceRecognitionService.Html
         {
             NameValueCollection form = ReadForm();
             Func<string, uint> number = name => { uint value; return uint.TryParse(form[name], out value) ? value : 0; };
-            // The engine discards faces turned more than 15 degrees (ActiveCamera.LoadDetectionSettings);
-            // the eye distance has no engine minimum beyond the form's own check.
             var camera = new ConfiguredCamera(form["camera"], form["title"], form["recognitionEnabled"] != null, form["detectUnknownPersons"] != null, number("faceAbscenceTimeout"),
                 number("faceDeviationAngle"), number("minimumQualityLevel"), number("matchingThreshold"), number("minimumInterocularDistance"),
-                number("unknownPersonIdentificationDelay"), form["saveRecognizedUnknownPersons"] != null, 15, 0);
+                number("unknownPersonIdentificationDelay"), form["saveRecognizedUnknownPersons"] != null, EngineFaceDeviationAngle, EngineMinimumInterocularDistance);
             CameraViewModelAction action = form["action"] == CameraViewModelAction.Edit.ToString() ? CameraViewModelAction.Edit : CameraViewModelAction.Add;
             var model = new CameraViewModel(camera, action, form["server"], form["serverTitle"], camera.Guid, camera.Title, GetLicenseInfo());
             DVRClientKitModule.ICkMediaDevice mediaDevice;
@@ -190,7 +192,7 @@ namespace FaceRecognitionService.Html
                 }
                 configuredCamera.UpdateCameraConfiguration(camera.RecognitionEnabled, camera.DetectUnknownPersons, camera.FaceAbscenceTimeout, camera.FaceDeviationAngle,
                     camera.MinimumQualityLevel, camera.MatchingThreshold, camera.MinimumInterocularDistance, camera.UnknownPersonIdentificationDelay,
-                    camera.SaveRecognizedUnknownPersons, 15, 0);
+                    camera.SaveRecognizedUnknownPersons, EngineFaceDeviationAngle, EngineMinimumInterocularDistance);
                 _serverManager.UpdateCamera(activeServer, configuredCamera);
             }
             _configuration.Save();
