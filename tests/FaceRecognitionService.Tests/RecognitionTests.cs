@@ -83,7 +83,7 @@ namespace FaceRecognitionService.Tests
             Assert.True(_serverManager.AddServerCamera(_serverManager.FindServer(_server.Guid), _server, _camera));
         }
 
-        static void WaitFor(Func<bool> condition, int milliseconds = 10000)
+        internal static void WaitFor(Func<bool> condition, int milliseconds = 10000)
         {
             for (int i = 0; i < milliseconds / 50 && !condition(); i++)
                 Thread.Sleep(50);

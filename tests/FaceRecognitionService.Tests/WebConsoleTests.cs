@@ -153,19 +153,12 @@ namespace FaceRecognitionService.Tests
                 return client.PostAsync(Uri(path), new FormUrlEncodedContent(form)).Result;
         }
 
-        static void WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++)
-                Thread.Sleep(100);
-            Assert.True(condition());
-        }
-
         ConfiguredServer AddServer()
         {
             Assert.Equal(HttpStatusCode.SeeOther, Post("/Html/Server", "server", "localhost", "port", "", "user", "admin", "password", "pw",
                 "externalEventSourceTitle", "Faces", "externalEventSourceGuid", "").StatusCode);
             ConfiguredServer server = _console.Configuration.Servers.Single(s => s.Server == "localhost");
-            WaitFor(() => Page("/Html/ServerList").Contains("Connected"));
+            RecognitionTests.WaitFor(() => Page("/Html/ServerList").Contains("Connected"));
             return server;
         }
 
@@ -281,7 +274,7 @@ namespace FaceRecognitionService.Tests
             string port = WebConsole.FreePort().ToString();
             Assert.Contains("The web server restarts", Post("/Html/Service", fields.Concat(new[] { "httpPort", port }).ToArray()).Content.ReadAsStringAsync().Result);
             Assert.Equal(port, _console.Configuration.HttpPort.ToString());
-            WaitFor(() => { try { return Get("/").StatusCode == HttpStatusCode.OK; } catch (AggregateException) { return false; } });
+            RecognitionTests.WaitFor(() => { try { return Get("/").StatusCode == HttpStatusCode.OK; } catch (AggregateException) { return false; } });
             Assert.Equal(_console.Root, _console.Configuration.FrameArchiveLocation);
         }
 
