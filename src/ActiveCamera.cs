@@ -216,19 +216,19 @@ namespace FaceRecognitionService
 				{
 					NotificationTask notificationTask;
 
-					List<NotificationTask> detectionTasks = new List<NotificationTask>();
+					List<NotificationTask> notificationTasks = new List<NotificationTask>();
 					// Collect all queued tasks and sort them
 					// by VideoSample.Time to perform processing in right order.
 					while (_notificationTaskQueue.TryDequeue(out notificationTask))
 					{
-						detectionTasks.Add(notificationTask);
+						notificationTasks.Add(notificationTask);
 					}
-					if (detectionTasks.Count > 0)
+					if (notificationTasks.Count > 0)
 					{
 						// Tasks can be queued out of capture order. Expiry and tracking compare
 						// sample times, so they are handled in sample time order.
-						detectionTasks.Sort(NotificationTask.Compare);
-						foreach (NotificationTask task in detectionTasks)
+						notificationTasks.Sort(NotificationTask.Compare);
+						foreach (NotificationTask task in notificationTasks)
 						{
 							try
 							{
@@ -260,7 +260,7 @@ namespace FaceRecognitionService
 							}
 						}
 
-						detectionTasks.Clear();
+						notificationTasks.Clear();
 					}
 					else
 					{
@@ -950,8 +950,8 @@ namespace FaceRecognitionService
 				// The event text format is "Person:<id>\nCamera:<title>".
 				dvrEvent.Event = "Person:" + detectedSubject.Id + "\nCamera:" + _configuredCamera.Title;
 
-				String tag = null;
-				String subjectTagGuid = null;
+				String tagGuid = null;
+				String subjectTagName = null;
 
 				var targetEvents = new List<Object>();
 
@@ -964,22 +964,22 @@ namespace FaceRecognitionService
 					targetEvents.Add("UnknownRecognition");
 				}
 
-				if (_subjectTags.TryGetValue(detectedSubject.Id, out tag))
+				if (_subjectTags.TryGetValue(detectedSubject.Id, out tagGuid))
 				{
 					uint rowId;
-					if (_configuredServer.FindRowFormatIdByTagGuid(tag, out rowId))
+					if (_configuredServer.FindRowFormatIdByTagGuid(tagGuid, out rowId))
 					{
 						dvrEvent.RowFormatIdentifier = (int)rowId;
 					}
 
 					// Subject's tag (if any) goes as the last cell
-					Tag subjectTag = _engineConfiguration.FindTagByGuid(tag);
+					Tag subjectTag = _engineConfiguration.FindTagByGuid(tagGuid);
 					if (subjectTag != null)
-						subjectTagGuid = subjectTag.Name;
+						subjectTagName = subjectTag.Name;
 
 					// The tag Guid is added as an extra target event after the Known or Unknown
 					// event.
-					targetEvents.Add(tag);
+					targetEvents.Add(tagGuid);
 				}
 
 				dvrEvent.TargetEvents = targetEvents.ToArray();
@@ -1012,9 +1012,9 @@ namespace FaceRecognitionService
 						detectedSubject.NotificationTime,
 						detectedSubject.Template,
 						archiveFrameFileName,
-						tag,
+						tagGuid,
 						_configuredServer.Guid,
-						subjectTagGuid);
+						subjectTagName);
 
 					if (shouldSaveFrame)
 					{

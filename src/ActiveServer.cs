@@ -226,17 +226,17 @@ namespace FaceRecognitionService
 
         public void AddSubject(NSubject subject)
         {
-            foreach (var tuple in _activeCameras)
+            foreach (var entry in _activeCameras)
             {
-                tuple.Value.AddSubject(subject);
+                entry.Value.AddSubject(subject);
             }
         }
 
         public void RemoveSubject(string subjectId)
         {
-            foreach (var tuple in _activeCameras)
+            foreach (var entry in _activeCameras)
             {
-                tuple.Value.RemoveSubject(subjectId);
+                entry.Value.RemoveSubject(subjectId);
             }
         }
 

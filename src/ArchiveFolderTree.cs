@@ -273,7 +273,7 @@ namespace FaceRecognitionService
 
         public string Path
         {
-            get { return ArchiveFolderTreeHelpers.W("{0}\\{1}", Parent.Path, Year.ToString(CultureInfo.InvariantCulture)); }
+            get { return ArchiveFolderTreeHelpers.FormatInvariant("{0}\\{1}", Parent.Path, Year.ToString(CultureInfo.InvariantCulture)); }
         }
 
         public YearNode(ArchiveFolderTree parent, int year, IExceptionLog exceptionLog)
@@ -378,7 +378,7 @@ namespace FaceRecognitionService
 
         public string Path
         {
-            get { return ArchiveFolderTreeHelpers.W("{0}\\{1}\\{2}", Parent.Parent.Path, Parent.Year.ToString(CultureInfo.InvariantCulture), Month.ToString(CultureInfo.InvariantCulture)); }
+            get { return ArchiveFolderTreeHelpers.FormatInvariant("{0}\\{1}\\{2}", Parent.Parent.Path, Parent.Year.ToString(CultureInfo.InvariantCulture), Month.ToString(CultureInfo.InvariantCulture)); }
         }
 
         public MonthNode(YearNode parent, int month, IExceptionLog exceptionLog)
@@ -480,7 +480,7 @@ namespace FaceRecognitionService
 
         public string Path
         {
-            get { return ArchiveFolderTreeHelpers.W("{0}\\{1}\\{2}\\{3}", Parent.Parent.Parent.Path, Parent.Parent.Year.ToString(CultureInfo.InvariantCulture), Parent.Month.ToString(CultureInfo.InvariantCulture), Day.ToString(CultureInfo.InvariantCulture)); }
+            get { return ArchiveFolderTreeHelpers.FormatInvariant("{0}\\{1}\\{2}\\{3}", Parent.Parent.Parent.Path, Parent.Parent.Year.ToString(CultureInfo.InvariantCulture), Parent.Month.ToString(CultureInfo.InvariantCulture), Day.ToString(CultureInfo.InvariantCulture)); }
         }
 
         public DayNode(MonthNode parent, int day, IExceptionLog exceptionLog)
@@ -579,7 +579,7 @@ namespace FaceRecognitionService
 
         public string Path
         {
-            get { return ArchiveFolderTreeHelpers.W("{0}\\{1}\\{2}\\{3}\\{4}", Parent.Parent.Parent.Parent.Path, Parent.Parent.Parent.Year.ToString(CultureInfo.InvariantCulture), Parent.Parent.Month.ToString(CultureInfo.InvariantCulture), Parent.Day.ToString(CultureInfo.InvariantCulture), Hour.ToString(CultureInfo.InvariantCulture)); }
+            get { return ArchiveFolderTreeHelpers.FormatInvariant("{0}\\{1}\\{2}\\{3}\\{4}", Parent.Parent.Parent.Parent.Path, Parent.Parent.Parent.Year.ToString(CultureInfo.InvariantCulture), Parent.Parent.Month.ToString(CultureInfo.InvariantCulture), Parent.Day.ToString(CultureInfo.InvariantCulture), Hour.ToString(CultureInfo.InvariantCulture)); }
         }
 
         public HourNode(DayNode parent, int hour, IExceptionLog exceptionLog)
@@ -649,7 +649,7 @@ namespace FaceRecognitionService
         /// <summary>
         /// Formats with the invariant culture so built paths do not depend on the machine's locale.
         /// </summary>
-        public static string W(this string format, params object[] args)
+        public static string FormatInvariant(this string format, params object[] args)
         {
             return string.Format(System.Globalization.CultureInfo.InvariantCulture, format, args);
         }

@@ -41,12 +41,12 @@ namespace FaceRecognitionService
 					AuthenticationHeader ah = new AuthenticationHeader(request.Headers.Authorization.Parameter, request.Method.Method);
 					// The nonce must be known, unexpired and carry a counter above the stored one
 					// before the response hash is even checked.
-					if (AuthenticationNonce.IsValid(ah.Nonce, ah.NounceCounter))
+					if (AuthenticationNonce.IsValid(ah.Nonce, ah.NonceCount))
 					{
 						string ha2 = (string.Format("{0}:{1}", ah.Method, ah.Uri)).ToMD5Hash();
 						// Expected response = MD5(HA1:nonce:nc:cnonce:auth:HA2); qop is fixed to
 						// "auth".
-						string response = (string.Format("{0}:{1}:{2}:{3}:{4}:{5}", _ha1, ah.Nonce, ah.NounceCounter, ah.Cnonce, "auth", ha2)).ToMD5Hash();
+						string response = (string.Format("{0}:{1}:{2}:{3}:{4}:{5}", _ha1, ah.Nonce, ah.NonceCount, ah.Cnonce, "auth", ha2)).ToMD5Hash();
 						if (string.CompareOrdinal(ah.Response, response) == 0)
 						{
 							// The principal is set on both the thread and the request so that Web
@@ -59,21 +59,21 @@ namespace FaceRecognitionService
 				}
 				//Authorisation missing or wrong, send unauthorized response with new nonce
 				var tcs = new TaskCompletionSource<HttpResponseMessage>();
-				var response409 = new HttpResponseMessage(HttpStatusCode.Unauthorized);
+				var unauthorizedResponse = new HttpResponseMessage(HttpStatusCode.Unauthorized);
 
-				response409.Headers.WwwAuthenticate.Add(new AuthenticationHeaderValue("Digest", AuthenticationHeader.UnauthorizedResponseHeader.ToString()));
+				unauthorizedResponse.Headers.WwwAuthenticate.Add(new AuthenticationHeaderValue("Digest", AuthenticationHeader.UnauthorizedResponseHeader.ToString()));
 				
-				tcs.SetResult(response409);
+				tcs.SetResult(unauthorizedResponse);
 				return tcs.Task;
 			}
 			catch (Exception exception)
 			{
 				_exceptionLog.LogException(exception);
 
-				var response409 = new HttpResponseMessage(HttpStatusCode.Unauthorized);
-				response409.Headers.WwwAuthenticate.Add(new AuthenticationHeaderValue("Digest", AuthenticationHeader.UnauthorizedResponseHeader.ToString()));
+				var unauthorizedResponse = new HttpResponseMessage(HttpStatusCode.Unauthorized);
+				unauthorizedResponse.Headers.WwwAuthenticate.Add(new AuthenticationHeaderValue("Digest", AuthenticationHeader.UnauthorizedResponseHeader.ToString()));
 				var tcs = new TaskCompletionSource<HttpResponseMessage>();
-				tcs.SetResult(response409);
+				tcs.SetResult(unauthorizedResponse);
 
 				return tcs.Task;
 			}

@@ -23,7 +23,7 @@ namespace FaceRecognitionService
 				{
 					case "username": UserName = value; break;
 					case "nonce": Nonce = value; break;
-					case "nc": NounceCounter = value; break;
+					case "nc": NonceCount = value; break;
 					case "cnonce": Cnonce = value; break;
 					case "uri": Uri = value; break;
 					case "response": Response = value; break;
@@ -33,7 +33,7 @@ namespace FaceRecognitionService
 
 		public string UserName { get; private set; }
 		public string Nonce { get; private set; }
-		public string NounceCounter { get; private set; }
+		public string NonceCount { get; private set; }
 		public string Cnonce { get; private set; }
 		public string Uri { get; private set; }
 		public string Method { get; private set; }

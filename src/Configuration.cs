@@ -25,8 +25,8 @@ namespace FaceRecognitionService
                 do
                 {
                     handler = original;
-                    FrameArchiveLocationChangedHandler value2 = (FrameArchiveLocationChangedHandler)System.Delegate.Combine(handler, value);
-                    original = Interlocked.CompareExchange<FrameArchiveLocationChangedHandler>(ref _frameArchiveLocationChanged, value2, handler);
+                    FrameArchiveLocationChangedHandler updated = (FrameArchiveLocationChangedHandler)System.Delegate.Combine(handler, value);
+                    original = Interlocked.CompareExchange<FrameArchiveLocationChangedHandler>(ref _frameArchiveLocationChanged, updated, handler);
                 }
                 while (original != handler);
             }
@@ -39,8 +39,8 @@ namespace FaceRecognitionService
                 do
                 {
                     handler = original;
-                    FrameArchiveLocationChangedHandler value2 = (FrameArchiveLocationChangedHandler)System.Delegate.Remove(handler, value);
-                    original = Interlocked.CompareExchange<FrameArchiveLocationChangedHandler>(ref _frameArchiveLocationChanged, value2, handler);
+                    FrameArchiveLocationChangedHandler updated = (FrameArchiveLocationChangedHandler)System.Delegate.Remove(handler, value);
+                    original = Interlocked.CompareExchange<FrameArchiveLocationChangedHandler>(ref _frameArchiveLocationChanged, updated, handler);
                 }
                 while (original != handler);
             }
@@ -440,9 +440,9 @@ namespace FaceRecognitionService
             {
                 if (Properties.Settings.Default.Tags != null)
                 {
-                    Tag tag = Properties.Settings.Default.Tags.Find(delegate(Tag tag_)
+                    Tag tag = Properties.Settings.Default.Tags.Find(delegate(Tag existingTag)
                     {
-                        return tag_.Guid == tagGuid;
+                        return existingTag.Guid == tagGuid;
                     });
                     // Known subjects pointing at this tag are cleared before the tag itself is
                     // removed, so no subject keeps a reference to a missing tag GUID.

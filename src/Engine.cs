@@ -515,7 +515,7 @@ namespace FaceRecognitionService
         public Task StartHttpApi()
         {
             // Listens on every interface at the configured port.
-            var configuration1 = new HttpSelfHostConfiguration(new Uri(String.Format("http://0.0.0.0:{0}", _configuration.HttpPort)))
+            var httpConfiguration = new HttpSelfHostConfiguration(new Uri(String.Format("http://0.0.0.0:{0}", _configuration.HttpPort)))
             {
                 // Allows request bodies of up to 100 MiB (104857600 = 100 × 1024 × 1024).
                 MaxReceivedMessageSize = 104857600,
@@ -524,28 +524,28 @@ namespace FaceRecognitionService
                 MaxConcurrentRequests = 4,
             };
 
-            configuration1.DependencyResolver = new DependencyResolver(_unityContainer);
-            configuration1.Routes.MapHttpRoute(
+            httpConfiguration.DependencyResolver = new DependencyResolver(_unityContainer);
+            httpConfiguration.Routes.MapHttpRoute(
                 "API", "{controller}/{action}",
                 new { controller = "Html", action = "Index" }
             );
 
             // This catch-all route must stay after the API route, because routes are matched in
             // the order they were added.
-            configuration1.Routes.MapHttpRoute(
+            httpConfiguration.Routes.MapHttpRoute(
                 "Error404", "{*url}",
                 new { controller = "Error", action = "Handle404" }
             );
-            configuration1.Services.Replace(typeof(IHttpControllerSelector), new HttpNotFoundAwareDefaultHttpControllerSelector(configuration1));
-            configuration1.Services.Replace(typeof(IHttpActionSelector), new HttpNotFoundAwareControllerActionSelector());
+            httpConfiguration.Services.Replace(typeof(IHttpControllerSelector), new HttpNotFoundAwareDefaultHttpControllerSelector(httpConfiguration));
+            httpConfiguration.Services.Replace(typeof(IHttpActionSelector), new HttpNotFoundAwareControllerActionSelector());
 
             // Credentials are read here, so a changed username or password takes effect only after
             // RestartWebEngine.
-            configuration1.MessageHandlers.Add(new AuthenticationHandler(_configuration.HttpUsername, _configuration.PlainHttpPassword, _exceptionLog));
-            configuration1.Filters.Add(new AuthorizeAttribute());
-            configuration1.Filters.Add(new ControllerExceptionFilter(_exceptionLog));
+            httpConfiguration.MessageHandlers.Add(new AuthenticationHandler(_configuration.HttpUsername, _configuration.PlainHttpPassword, _exceptionLog));
+            httpConfiguration.Filters.Add(new AuthorizeAttribute());
+            httpConfiguration.Filters.Add(new ControllerExceptionFilter(_exceptionLog));
 
-            _httpSelfHostServer = new HttpSelfHostServer(configuration1);
+            _httpSelfHostServer = new HttpSelfHostServer(httpConfiguration);
             // Under Mono the open can fault with a NullReferenceException from a race in its channel
             // listener after the listener has opened; the server then answers as usual.
             return _httpSelfHostServer.OpenAsync().ContinueWith(open =>

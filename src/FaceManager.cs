@@ -103,17 +103,17 @@ namespace FaceRecognitionService
             NTemplate template = new NTemplate();
             template.Faces = nlTemplate;
 
-            NSubject subject2 = new NSubject();
-            subject2.SetTemplate(template);
-            subject2.Id = knownSubject.Id;
+            NSubject enrolledSubject = new NSubject();
+            enrolledSubject.SetTemplate(template);
+            enrolledSubject.Id = knownSubject.Id;
             if (!string.IsNullOrWhiteSpace(knownSubject.Tag))
             {
-                subject2.Properties.Add("Tag", knownSubject.Tag);
+                enrolledSubject.Properties.Add("Tag", knownSubject.Tag);
             }
             
             // The server registration happens before the configuration is saved, so a server
             // failure leaves no saved entry for a subject the server never received.
-            _serverManager.AddSubject(subject2);
+            _serverManager.AddSubject(enrolledSubject);
 
             _engineConfiguration.AddKnownSubject(knownSubject);
             _engineConfiguration.Save();

@@ -34,7 +34,7 @@ namespace FaceRecognitionService
 		/// Finds the earliest stored face strictly after the given time; when none exists it
 		/// returns false with offset 0 and time DateTime.MinValue.
 		/// </summary>
-		public bool FindSucceedingFace(DateTime identificationTame, Rectangle rectangle, out uint offset, out DateTime time)
+		public bool FindSucceedingFace(DateTime identificationTime, Rectangle rectangle, out uint offset, out DateTime time)
 		{
 			time = DateTime.MinValue;
 			offset = 0;
@@ -42,7 +42,7 @@ namespace FaceRecognitionService
 			lock (this)
 			{
 				KeyValuePair<DateTime, Rectangle> pair;
-				if (_faces.TrySuccessor(identificationTame, out pair))
+				if (_faces.TrySuccessor(identificationTime, out pair))
 				{
 					time = pair.Key;
 					offset = CalculateOffset(pair.Value, rectangle);
@@ -57,7 +57,7 @@ namespace FaceRecognitionService
 		/// Finds the latest stored face strictly before the given time, with the same outputs on
 		/// failure as the succeeding search.
 		/// </summary>
-		public bool FindPrecedingFace(DateTime identificationTame, Rectangle rectangle, out uint offset, out DateTime time)
+		public bool FindPrecedingFace(DateTime identificationTime, Rectangle rectangle, out uint offset, out DateTime time)
 		{
 			time = DateTime.MinValue;
 			offset = 0;
@@ -65,7 +65,7 @@ namespace FaceRecognitionService
 			lock (this)
 			{
 				KeyValuePair<DateTime, Rectangle> pair;
-				if (_faces.TryPredecessor(identificationTame, out pair))
+				if (_faces.TryPredecessor(identificationTime, out pair))
 				{
 					time = pair.Key;
 					offset = CalculateOffset(pair.Value, rectangle);

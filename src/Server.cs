@@ -64,7 +64,7 @@ namespace FaceRecognitionService
 				_exceptionLog = new ExceptionLog(false);
 				try
 				{
-					DiagnosticsLog _diagnosticsLog = new DiagnosticsLog();
+					DiagnosticsLog diagnosticsLog = new DiagnosticsLog();
 					Configuration configuration = new Configuration(_exceptionLog);
 					FrameArchiveManager frameArchiveManager = null;
 					try
@@ -112,7 +112,7 @@ namespace FaceRecognitionService
 
 					// The engine is still created if the preparation above failed, in which case
 					// frameArchiveManager may be null.
-					_engine = new Engine(configuration, _diagnosticsLog, _exceptionLog, frameArchiveManager, _mode);
+					_engine = new Engine(configuration, diagnosticsLog, _exceptionLog, frameArchiveManager, _mode);
 				}
 				catch (Exception exception)
 				{

@@ -80,10 +80,10 @@ namespace FaceRecognitionService
                 {
                     mediaDevice = activeCamera.MediaDevice;
                 }
-                ActiveCamera temp;
-                if (mediaDevice != null && _activeCameras.TryRemove(mediaDevice, out temp))
+                ActiveCamera routedCamera;
+                if (mediaDevice != null && _activeCameras.TryRemove(mediaDevice, out routedCamera))
                 {
-                    _frameProcessorManager.RemoveFrameProcessor(temp.FrameProcessor);
+                    _frameProcessorManager.RemoveFrameProcessor(routedCamera.FrameProcessor);
                 }
             }
         }
@@ -233,7 +233,7 @@ namespace FaceRecognitionService
             if (subject.Properties.TryGetValue("Tag", out tag))
             {
                 // Keeps the latest tag per subject id, so detections can be labelled with it.
-                _subjectTags.AddOrUpdate(subject.Id, (string)tag, (oldValue, oldKey) => (string)tag);
+                _subjectTags.AddOrUpdate(subject.Id, (string)tag, (key, oldValue) => (string)tag);
             }
         }
 
