@@ -612,7 +612,7 @@ namespace FaceRecognitionService
 							id,
 							known,
 							time,
-							time.AddSeconds((double)_configuredCamera.FaceAbscenceTimeout),
+							time.AddSeconds(_configuredCamera.FaceAbscenceTimeout),
 							subject.Faces[0].Objects[0].Thumbnail,
 							subject.GetTemplateBuffer().ToArray());
 
@@ -668,19 +668,17 @@ namespace FaceRecognitionService
 								id,
 								known,
 								time,
-								time.AddSeconds((double)_configuredCamera.FaceAbscenceTimeout),
+								time.AddSeconds(_configuredCamera.FaceAbscenceTimeout),
 								subject.Faces[0].Objects[0].Thumbnail,
                                 subject.GetTemplateBuffer().ToArray());
 
-                            DetectedSubject ds = detectedSubject;
-                            VideoSampleWrapper svsw = sampleWrapper;
                             // The notification for an unknown person waits
                             // UnknownPersonIdentificationDelay ms. During that time a known match
                             // on the same track can cancel it through RemoveUnknownPerson.
                             PendingNotificationTask notificationTask = new PendingNotificationTask(
-                                ds,
-                                svsw,
-                                DateTime.Now.AddMilliseconds((double)_configuredCamera.UnknownPersonIdentificationDelay));
+                                detectedSubject,
+                                sampleWrapper,
+                                DateTime.Now.AddMilliseconds(_configuredCamera.UnknownPersonIdentificationDelay));
 
                             lock (_pendingNotificationTasks)
                             {
@@ -728,7 +726,7 @@ namespace FaceRecognitionService
                                 subject.Id, 
                                 false,
                                 time,
-                                time.AddSeconds((double)_configuredCamera.FaceAbscenceTimeout),
+                                time.AddSeconds(_configuredCamera.FaceAbscenceTimeout),
                                 subject.Faces[0].Objects[0].Thumbnail,
                                 subject.GetTemplateBuffer().ToArray());
 
@@ -736,12 +734,10 @@ namespace FaceRecognitionService
                             // in ProcessFace.
                             if (_unknownSubjectBiometricEngine.Enroll(subject, true) == NBiometricStatus.Ok)
                             {
-                                DetectedSubject ds = detectedSubject;
-                                VideoSampleWrapper svsw = sampleWrapper;
                                 PendingNotificationTask notificationTask = new PendingNotificationTask(
-                                    ds,
-                                    svsw,
-                                    DateTime.Now.AddMilliseconds((double)_configuredCamera.UnknownPersonIdentificationDelay));
+                                    detectedSubject,
+                                    sampleWrapper,
+                                    DateTime.Now.AddMilliseconds(_configuredCamera.UnknownPersonIdentificationDelay));
 
                                 lock (_pendingNotificationTasks)
                                 {
@@ -805,7 +801,7 @@ namespace FaceRecognitionService
 						{
 							if (_notifiedSubjects.Remove(detectedSubject))
 							{
-								detectedSubject.ExpirationTime = identificationTime.AddSeconds((double)_configuredCamera.FaceAbscenceTimeout);
+								detectedSubject.ExpirationTime = identificationTime.AddSeconds(_configuredCamera.FaceAbscenceTimeout);
 								_notifiedSubjects.Add(detectedSubject);
 							}
 						}
@@ -1211,9 +1207,8 @@ namespace FaceRecognitionService
 		{
 			lock (subjectList)
 			{
-				String strId = id;
 				SubjectEntry subjectEntry;
-				if (subjectList.Find(ref strId, out subjectEntry))
+				if (subjectList.Find(ref id, out subjectEntry))
 				{
 					UpdateExistingSubject(subjectEntry, identificationTime, rectangle);
 					return true;
@@ -1238,7 +1233,7 @@ namespace FaceRecognitionService
 				{
 					if (_notifiedSubjects.Remove(subjectEntry.DetectedSubject))
 					{
-						subjectEntry.DetectedSubject.ExpirationTime = identificationTime.AddSeconds((double)_configuredCamera.FaceAbscenceTimeout);
+						subjectEntry.DetectedSubject.ExpirationTime = identificationTime.AddSeconds(_configuredCamera.FaceAbscenceTimeout);
 						_notifiedSubjects.Add(subjectEntry.DetectedSubject);
 					}
 				}

@@ -286,15 +286,12 @@ namespace FaceRecognitionService
         {
             get
             {
-                string Result = "";
                 // Taking the same lock as UpdateServerConfiguration keeps user, server and port
                 // from different updates from being mixed.
                 lock(this)
                 {                    
-                    Result = _user + "@" + _server + (_port != null ? ":" + _port.Value : "");                    
+                    return _user + "@" + _server + (_port != null ? ":" + _port.Value : "");
                 }
-
-                return Result;
             }
         }
 

@@ -43,9 +43,8 @@ namespace FaceRecognitionService
             }
             else
             {
-                byte[] image = File.ReadAllBytes(Path.Combine(new string[] { Path.Combine(UploadDirectory, faceEntry.TemporaryFileName) }));
-                string res = "data:image/jpeg;base64," + Convert.ToBase64String(image);
-                return res;
+                byte[] image = File.ReadAllBytes(Path.Combine(UploadDirectory, faceEntry.TemporaryFileName));
+                return "data:image/jpeg;base64," + Convert.ToBase64String(image);
             }
         }
 
@@ -85,7 +84,7 @@ namespace FaceRecognitionService
                 {
                     _temporaryFileName = filename;
 
-                    using(FileStream fs = new FileStream(Path.Combine(new string[] { Common.GetProgramDataPath(), "Uploads", _temporaryFileName  }), FileMode.Open, FileAccess.Read))
+                    using(FileStream fs = new FileStream(Path.Combine(Common.GetProgramDataPath(), "Uploads", _temporaryFileName), FileMode.Open, FileAccess.Read))
                     {
                         // The image reads its stream for as long as it lives, so it gets a copy
                         // that stays open.
@@ -108,7 +107,7 @@ namespace FaceRecognitionService
                 _temporaryFileName = String.Format("{0}.jpg", System.Guid.NewGuid().ToString("N"));
                 using (MemoryStream m = new MemoryStream())
                 {
-                    using (FileStream fs = new FileStream(Path.Combine(new string[] { Common.GetProgramDataPath(), "Uploads", _temporaryFileName }), FileMode.Create, FileAccess.ReadWrite))
+                    using (FileStream fs = new FileStream(Path.Combine(Common.GetProgramDataPath(), "Uploads", _temporaryFileName), FileMode.Create, FileAccess.ReadWrite))
                     {
                         image.Save(m, image.RawFormat);
                         byte[] data = m.ToArray();

@@ -191,7 +191,6 @@ namespace FaceRecognitionService
         public bool AddServerCamera(ActiveServer activeServer, ConfiguredServer configuredServer, ConfiguredCamera configuredCamera)
         {
             DVRClientKitModule.ICkMediaDevice mediaDevice = null;
-            activeServer.HasMediaDevice(configuredCamera.Guid, ref mediaDevice);
 
             // Fails when the server has no device for the camera's Guid, or when the camera is
             // already routed.
