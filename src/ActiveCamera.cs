@@ -33,6 +33,12 @@ namespace FaceRecognitionService
 		/// </summary>
 		private const uint _pixelsPerMsSquared = 9; // Face speed limitation in pixels per ms^2
 
+		/// <summary>
+		/// The engine discards faces turned more than this many degrees, so a camera's deviation
+		/// angle is kept within it.
+		/// </summary>
+		public const uint EngineFaceDeviationAngle = 15;
+
 		private ICkExternalEventSource _externalEventSource;
 		private IEngineConfiguration _engineConfiguration;
 		private ConfiguredCamera _configuredCamera;
@@ -198,8 +204,8 @@ namespace FaceRecognitionService
 
 		/// <summary>
 		/// Wakes on new tasks, on termination, or when the earliest pending unknown-person
-		/// notification falls due. The timeout comes from ProcessPendingSubjects, and -1 means wait
-		/// with no timeout.
+		/// notification falls due. The timeout comes from ProcessPendingSubjects, and Timeout.Infinite
+		/// means wait with no timeout.
 		/// </summary>
 		private void NotificationThreadProcedure()
 		{
@@ -207,7 +213,7 @@ namespace FaceRecognitionService
 			Thread.CurrentThread.Priority = ThreadPriority.Highest;
 
 			WaitHandle[] waitHandles = { _newNotificationTaskEvent, _terminationEvent };
-			int timeout = -1;
+			int timeout = Timeout.Infinite;
 
 			while (true)
 			{
@@ -304,8 +310,8 @@ namespace FaceRecognitionService
 				engine.FacesCreateThumbnailImage = true;
 				engine.FacesThumbnailImageWidth = 64;
 				engine.FacesTemplateSize = NTemplateSize.Medium;
-				engine.FacesMaximalRoll = 15; // Faces that have absolute roll value greater than FacesMaximalRoll when extracting features are discarded.
-				engine.FacesMaximalYaw = 15;
+				engine.FacesMaximalRoll = EngineFaceDeviationAngle; // Faces that have absolute roll value greater than FacesMaximalRoll when extracting features are discarded.
+				engine.FacesMaximalYaw = EngineFaceDeviationAngle;
 			}
 
 			// _streaming is used to make start and stop idempotent across repeated settings
@@ -511,12 +517,11 @@ namespace FaceRecognitionService
 		/// <summary>
 		/// Sends every pending unknown-person notification whose deadline has passed. One that cannot
 		/// be sent drops its person, as a known person is not tracked after a failed report, so a
-		/// later face starts a new track. Returns the milliseconds until the next deadline, or -1 when
-		/// none remain; this value becomes the notification thread's wait timeout.
+		/// later face starts a new track. Returns the milliseconds until the next deadline, or
+		/// Timeout.Infinite when none remain; this value becomes the notification thread's wait timeout.
 		/// </summary>
 		public int ProcessPendingSubjects()
 		{
-			int result;
 			lock (_pendingNotificationTasks)
 			{
 				// Deadlines are set from DateTime.Now, not from sample time, so wall-clock time is
@@ -575,14 +580,12 @@ namespace FaceRecognitionService
 					else
 					{
 						// Duration makes the value non-negative.
-						result = (int)notificationTask.NotificationDeadline.Subtract(now).Duration().TotalMilliseconds;
-						return result;
+						return (int)notificationTask.NotificationDeadline.Subtract(now).Duration().TotalMilliseconds;
 					}
 				}
 
-				result = -1;
+				return Timeout.Infinite;
 			}
-			return result;
 		}
 
 		/// <summary>
@@ -891,7 +894,7 @@ namespace FaceRecognitionService
 
 			// Loops until the termination event wins. The auto-reset event can fire with an empty
 			// queue after OnSample cleared it, hence the empty check.
-			while (WaitHandle.WaitAny(waitHandles, -1) == 0)
+			while (WaitHandle.WaitAny(waitHandles, Timeout.Infinite) == 0)
 			{
 				ICkSample sample;
 				lock (_sampleListLock)

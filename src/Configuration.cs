@@ -280,11 +280,11 @@ namespace FaceRecognitionService
                     AuthorizationRuleCollection rules = sec.GetAccessRules(true, true, typeof(SecurityIdentifier));
                     foreach (FileSystemAccessRule rule in rules)
                     {
-                        // A rule counts only if its rights contain every bit of the 278 mask.
+                        // A rule counts only if its rights contain every bit of FileSystemRights.Write.
                         // Rules holding just some of those bits set neither flag.
-                        if ((278 & (int)rule.FileSystemRights) == 278)
+                        if ((FileSystemRights.Write & rule.FileSystemRights) == FileSystemRights.Write)
                         {
-                            if ((int)rule.AccessControlType == (int)AccessControlType.Allow)
+                            if (rule.AccessControlType == AccessControlType.Allow)
                             {
                                 allow = true;
                             }

@@ -18,9 +18,7 @@ namespace FaceRecognitionService.Html
     public partial class HtmlController : ApiController
     {
         private const uint MessagesPerPage = 50;
-        // The engine discards faces turned more than 15 degrees (ActiveCamera.LoadDetectionSettings);
-        // the eye distance has no engine minimum beyond the camera form's own check.
-        private const uint EngineFaceDeviationAngle = 15;
+        // The eye distance has no engine minimum beyond the camera form's own check.
         private const uint EngineMinimumInterocularDistance = 0;
 
         private Configuration _configuration;
@@ -162,7 +160,7 @@ namespace FaceRecognitionService.Html
             Func<string, uint> number = name => { uint value; return uint.TryParse(form[name], out value) ? value : 0; };
             var camera = new ConfiguredCamera(form["camera"], form["title"], form["recognitionEnabled"] != null, form["detectUnknownPersons"] != null, number("faceAbscenceTimeout"),
                 number("faceDeviationAngle"), number("minimumQualityLevel"), number("matchingThreshold"), number("minimumInterocularDistance"),
-                number("unknownPersonIdentificationDelay"), form["saveRecognizedUnknownPersons"] != null, EngineFaceDeviationAngle, EngineMinimumInterocularDistance);
+                number("unknownPersonIdentificationDelay"), form["saveRecognizedUnknownPersons"] != null, ActiveCamera.EngineFaceDeviationAngle, EngineMinimumInterocularDistance);
             CameraViewModelAction action = form["action"] == CameraViewModelAction.Edit.ToString() ? CameraViewModelAction.Edit : CameraViewModelAction.Add;
             var model = new CameraViewModel(camera, action, form["server"], form["serverTitle"], camera.Guid, camera.Title, GetLicenseInfo());
             DVRClientKitModule.ICkMediaDevice mediaDevice;
@@ -192,7 +190,7 @@ namespace FaceRecognitionService.Html
                 }
                 configuredCamera.UpdateCameraConfiguration(camera.RecognitionEnabled, camera.DetectUnknownPersons, camera.FaceAbscenceTimeout, camera.FaceDeviationAngle,
                     camera.MinimumQualityLevel, camera.MatchingThreshold, camera.MinimumInterocularDistance, camera.UnknownPersonIdentificationDelay,
-                    camera.SaveRecognizedUnknownPersons, EngineFaceDeviationAngle, EngineMinimumInterocularDistance);
+                    camera.SaveRecognizedUnknownPersons, ActiveCamera.EngineFaceDeviationAngle, EngineMinimumInterocularDistance);
                 _serverManager.UpdateCamera(activeServer, configuredCamera);
             }
             _configuration.Save();
@@ -250,7 +248,7 @@ namespace FaceRecognitionService.Html
                 HttpPort = ushort.TryParse(form["httpPort"], out port) ? port : (ushort?)null,
                 ODBCConnectionString = form["odbcConnectionString"],
                 FrameArchiveLocation = form["frameArchiveLocation"],
-                FrameArchiveQuota = int.TryParse(form["frameArchiveQuota"], out quota) && quota >= 0 ? (byte)Math.Min(quota, 255) : (byte?)null,
+                FrameArchiveQuota = int.TryParse(form["frameArchiveQuota"], out quota) && quota >= 0 ? (byte)Math.Min(quota, byte.MaxValue) : (byte?)null,
                 Language = ProductInfo.Languages.Contains(form["language"]) ? form["language"] : _configuration.Language,
             };
             var model = new ServiceViewModel(settings, GetLicenseInfo());
