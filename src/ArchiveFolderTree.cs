@@ -221,8 +221,8 @@ namespace FaceRecognitionService
         public static List<int> GetSortedNumericFolders(string path, int min, int max)
         {
             List<int> result = new List<int>();
-            string[] directory = System.IO.Directory.GetDirectories(path);
-            foreach(string fullFolder in directory)
+            string[] directories = System.IO.Directory.GetDirectories(path);
+            foreach(string fullFolder in directories)
             {
                 string folder = System.IO.Path.GetFileName(fullFolder);
                 int number;
